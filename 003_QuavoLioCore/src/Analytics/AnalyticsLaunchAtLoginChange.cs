@@ -1,0 +1,6 @@
+namespace QuavoLio.Core.Analytics;
+
+public sealed record AnalyticsLaunchAtLoginChange(
+    bool Enabled,
+    AnalyticsLaunchAtLoginSource Source,
+    AnalyticsLaunchAtLoginResult Result);

@@ -1,0 +1,5 @@
+namespace QuavoLio.Core.Auth;
+
+public sealed record AuthSession(
+    bool IsAuthenticated,
+    AuthUser? User);

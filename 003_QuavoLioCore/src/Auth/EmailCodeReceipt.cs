@@ -1,0 +1,3 @@
+namespace QuavoLio.Core.Auth;
+
+public sealed record EmailCodeReceipt(int CooldownSeconds, int ExpiresInSeconds);

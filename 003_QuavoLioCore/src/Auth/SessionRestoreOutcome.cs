@@ -1,0 +1,9 @@
+namespace QuavoLio.Core.Auth;
+
+public sealed record SessionRestoreOutcome(
+    SessionRestoreKind Kind,
+    AuthSession? Session,
+    string? Message)
+{
+    public bool IsTerminal => Kind is SessionRestoreKind.RestoreSucceeded or SessionRestoreKind.RreAccepted;
+}

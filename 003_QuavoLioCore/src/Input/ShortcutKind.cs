@@ -1,0 +1,7 @@
+namespace QuavoLio.Core.Input;
+
+public enum ShortcutKind
+{
+    ModifierTap,
+    Combination
+}

@@ -1,0 +1,3 @@
+namespace QuavoLio.Core.Learning;
+
+public sealed record ReviewPrompt(string Headword, string? SourceSentence);

@@ -1,0 +1,5 @@
+namespace QuavoLio.Core.Settings;
+
+public sealed record RejectedApplication(
+    string FileName,
+    ApplicationRejectionReason Reason);

@@ -1,0 +1,8 @@
+namespace QuavoLio.Core.Setup;
+
+public enum SetupStep
+{
+    Authentication,
+    Disclosure,
+    Complete
+}

@@ -1,0 +1,34 @@
+namespace QuavoLio.Compatibility.Platform;
+
+public static class CompatibilityForegroundPolicy
+{
+    public static ForegroundDisposition Decide(
+        CompatibilityTokenSnapshot agent,
+        CompatibilityTokenSnapshot foreground)
+    {
+        if (!IsEligibleAgent(agent) ||
+            !foreground.IsInteractive ||
+            foreground.IsSystem ||
+            foreground.IntegrityRid <= 0 ||
+            foreground.SessionId != agent.SessionId ||
+            string.IsNullOrWhiteSpace(foreground.UserSid) ||
+            !foreground.UserSid.Equals(agent.UserSid, StringComparison.Ordinal))
+            return ForegroundDisposition.Unsupported;
+
+        if (foreground.IntegrityRid < 12288)
+            return ForegroundDisposition.Ordinary;
+        if (foreground.IntegrityRid >= 16384 ||
+            !foreground.IsElevated)
+            return ForegroundDisposition.Unsupported;
+        return ForegroundDisposition.ElevatedEligible;
+    }
+
+    private static bool IsEligibleAgent(CompatibilityTokenSnapshot agent) =>
+        agent.SessionId > 0 &&
+        agent.IntegrityRid >= 12288 &&
+        agent.IntegrityRid < 16384 &&
+        agent.IsElevated &&
+        agent.IsInteractive &&
+        !agent.IsSystem &&
+        !string.IsNullOrWhiteSpace(agent.UserSid);
+}

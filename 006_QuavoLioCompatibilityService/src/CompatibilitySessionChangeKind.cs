@@ -1,0 +1,11 @@
+namespace QuavoLio.Compatibility.Service;
+
+public enum CompatibilitySessionChangeKind
+{
+    Lock,
+    Logoff,
+    RemoteConnect,
+    RemoteDisconnect,
+    ConsoleConnect,
+    ConsoleDisconnect
+}

@@ -1,0 +1,164 @@
+using System.Buffers.Binary;
+
+namespace QuavoLio.Compatibility.Protocol;
+
+public readonly record struct RuntimeTriggerSnapshot(int PointerX, int PointerY, long MonitorHandle, uint Dpi, long TriggerQpc, long QpcFrequency);
+public readonly record struct RuntimePronunciationState(RuntimePronunciationStatus Status, bool Available, bool Retryable);
+public sealed record RuntimeCaptureChunk(int Offset, byte[] Bytes);
+public sealed record RuntimeCaptureComplete(int TotalLength, byte[] Sha256);
+
+public static class RuntimeFrameCodec
+{
+    private const ushort ProtocolVersion = 4;
+    private const int MaximumFramePayloadLength = 65496;
+
+    private static ReadOnlySpan<byte> Magic => "HTRP"u8;
+
+    public static byte[] Encode(RuntimeFrame frame)
+    {
+        ArgumentNullException.ThrowIfNull(frame.Payload);
+        ValidateFields(
+            frame.Operation,
+            frame.Sequence,
+            frame.SessionId,
+            frame.Flags,
+            frame.Generation,
+            frame.Payload.Length);
+        var bytes = new byte[40 + frame.Payload.Length];
+        Magic.CopyTo(bytes);
+        BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(4, 2), ProtocolVersion);
+        BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(6, 2), (ushort)frame.Operation);
+        BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(8, 4), (uint)frame.Payload.Length);
+        BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(12, 4), frame.Sequence);
+        BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(16, 4), frame.SessionId);
+        BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(20, 4), (uint)frame.Flags);
+        if (!frame.Generation.TryWriteBytes(bytes.AsSpan(24, 16), bigEndian: true, out var written) || written != 16)
+        {
+            throw new CompatibilityProtocolException("The runtime generation could not be encoded.");
+        }
+        frame.Payload.CopyTo(bytes, 40);
+        return bytes;
+    }
+
+    public static RuntimeFrame Decode(ReadOnlySpan<byte> bytes)
+    {
+        if (bytes.Length < 40)
+        {
+            throw new CompatibilityProtocolException("The runtime frame is truncated.");
+        }
+        var header = ParseHeader(bytes[..40]);
+        if (bytes.Length != 40 + header.PayloadLength)
+        {
+            throw new CompatibilityProtocolException("The runtime frame length is invalid.");
+        }
+        return header.ToFrame(bytes[40..].ToArray());
+    }
+
+    public static async ValueTask<RuntimeFrame> ReadAsync(Stream stream, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(stream);
+        var headerBytes = new byte[40];
+        await ReadExactlyAsync(stream, headerBytes, cancellationToken).ConfigureAwait(false);
+        var header = ParseHeader(headerBytes);
+        var payload = new byte[header.PayloadLength];
+        await ReadExactlyAsync(stream, payload, cancellationToken).ConfigureAwait(false);
+        return header.ToFrame(payload);
+    }
+
+    private static ParsedHeader ParseHeader(ReadOnlySpan<byte> header)
+    {
+        if (!header[..4].SequenceEqual(Magic))
+        {
+            throw new CompatibilityProtocolException("The runtime frame magic is invalid.");
+        }
+        if (BinaryPrimitives.ReadUInt16LittleEndian(header[4..6]) != ProtocolVersion)
+        {
+            throw new CompatibilityProtocolException("The runtime protocol version is unsupported.");
+        }
+        var operation = (RuntimeOperation)BinaryPrimitives.ReadUInt16LittleEndian(header[6..8]);
+        var payloadLength = BinaryPrimitives.ReadUInt32LittleEndian(header[8..12]);
+        if (payloadLength > MaximumFramePayloadLength)
+        {
+            throw new CompatibilityProtocolException("The runtime frame is too large.");
+        }
+        var sequence = BinaryPrimitives.ReadUInt32LittleEndian(header[12..16]);
+        var sessionId = BinaryPrimitives.ReadInt32LittleEndian(header[16..20]);
+        var flags = (RuntimeFlags)BinaryPrimitives.ReadUInt32LittleEndian(header[20..24]);
+        var generation = new Guid(header[24..40], bigEndian: true);
+        ValidateFields(
+            operation,
+            sequence,
+            sessionId,
+            flags,
+            generation,
+            checked((int)payloadLength));
+        return new ParsedHeader(
+            operation,
+            sequence,
+            sessionId,
+            flags,
+            generation,
+            checked((int)payloadLength));
+    }
+
+    private static void ValidateFields(
+        RuntimeOperation operation,
+        uint sequence,
+        int sessionId,
+        RuntimeFlags flags,
+        Guid generation,
+        int payloadLength)
+    {
+        if (!Enum.IsDefined(operation))
+        {
+            throw new CompatibilityProtocolException("The runtime operation is unsupported.");
+        }
+        if (sequence == 0 || sessionId <= 0)
+        {
+            throw new CompatibilityProtocolException("The runtime frame identity is invalid.");
+        }
+        if (flags != 0)
+        {
+            throw new CompatibilityProtocolException("The runtime frame flags are unsupported.");
+        }
+        if (payloadLength is < 0 or > MaximumFramePayloadLength)
+        {
+            throw new CompatibilityProtocolException("The runtime payload length is invalid.");
+        }
+        var generationScoped = operation is RuntimeOperation.Compatibility or RuntimeOperation.Capture
+            or RuntimeOperation.Interactive or RuntimeOperation.Pinned or RuntimeOperation.Trigger
+            or RuntimeOperation.Health;
+        if (generationScoped == (generation == Guid.Empty))
+        {
+            throw new CompatibilityProtocolException("The runtime generation scope is invalid.");
+        }
+    }
+
+    private static async ValueTask ReadExactlyAsync(Stream stream, Memory<byte> destination, CancellationToken cancellationToken)
+    {
+        var offset = 0;
+        while (offset < destination.Length)
+        {
+            var read = await stream.ReadAsync(destination[offset..], cancellationToken).ConfigureAwait(false);
+            if (read == 0)
+            {
+                throw new CompatibilityProtocolException("The runtime frame ended early.");
+            }
+            offset += read;
+        }
+    }
+
+    private readonly record struct ParsedHeader(
+        RuntimeOperation Operation,
+        uint Sequence,
+        int SessionId,
+        RuntimeFlags Flags,
+        Guid Generation,
+        int PayloadLength)
+    {
+        public RuntimeFrame ToFrame(byte[] payload)
+        {
+            return new RuntimeFrame(Operation, Sequence, SessionId, Flags, Generation, payload);
+        }
+    }
+}
