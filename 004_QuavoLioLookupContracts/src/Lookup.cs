@@ -6,18 +6,6 @@ public sealed record PresentationFailure(PresentationFailureKind Kind, bool Retr
 
 public readonly record struct PresentationCaptureGeometry(int PointerX, int PointerY, uint Dpi);
 
-/// <summary>
-/// Presentation-layer pronunciation life-cycle. Presentation only needs to know whether a
-/// generate/play action may be issued and which speed tier comes next.
-/// </summary>
-public enum PresentationPronunciationStatus : byte
-{
-    /// <summary>No pronunciation action is in flight; replay returns to the normal speed tier.</summary>
-    Idle = 1,
-    /// <summary>A generate/query/download/play action is in flight; the pronunciation control is busy.</summary>
-    Requesting,
-}
-
 public sealed record PresentationPronunciationState(
     PresentationPronunciationStatus Status,
     bool Available,

@@ -1,6 +1,3 @@
-using QuavoLio.Lookup.Contracts.Pronunciation;
-using QuavoLio.Lookup.Contracts.Sanitization;
-
 namespace QuavoLio.Lookup.Contracts;
 
 public sealed record LookupPresentationState(

@@ -6,16 +6,6 @@ public enum PresentationContentKind : byte
     ParagraphTranslation = 2
 }
 
-public enum EnrollmentFailureKind
-{
-    Unknown = 0,
-    Unauthenticated = 1,
-    InvalidEntry = 2,
-    Network = 3,
-    Unavailable = 4,
-    InvalidResponse = 5
-}
-
 public enum PresentationOverlaySide : byte
 {
     Below = 1,

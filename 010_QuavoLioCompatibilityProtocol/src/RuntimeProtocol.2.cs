@@ -125,9 +125,10 @@ public static class RuntimeFrameCodec
         {
             throw new CompatibilityProtocolException("The runtime payload length is invalid.");
         }
-        var generationScoped = operation is RuntimeOperation.Compatibility or RuntimeOperation.Capture
-            or RuntimeOperation.Interactive or RuntimeOperation.Pinned or RuntimeOperation.Trigger
-            or RuntimeOperation.Health;
+        var generationScoped = operation is not (RuntimeOperation.AgentReady or RuntimeOperation.OwnershipPrepared
+            or RuntimeOperation.OwnershipYielded or RuntimeOperation.OwnershipCommit or RuntimeOperation.OwnershipCommitted
+            or RuntimeOperation.CopyRequest or RuntimeOperation.CopyResult or RuntimeOperation.OverlaySet
+            or RuntimeOperation.OverlayClear or RuntimeOperation.ShortcutTarget);
         if (generationScoped == (generation == Guid.Empty))
         {
             throw new CompatibilityProtocolException("The runtime generation scope is invalid.");
