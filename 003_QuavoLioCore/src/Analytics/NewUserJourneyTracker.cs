@@ -77,7 +77,7 @@ public sealed class NewUserJourneyTracker
                 case AnalyticsJourneyEvent.PermissionAction action:
                     Log("permission_action",
                         ("permission", Permission(action.Kind)),
-                        ("action", action.Action == AnalyticsPermissionActionKind.OpenSettings ? "open_settings" : "restart"),
+                        ("action", action.Action == AnalyticsPermissionAction.OpenSettings ? "open_settings" : "restart"),
                         ("context", Context(action.Recovery)));
                     break;
                 case AnalyticsJourneyEvent.PermissionGranted granted:

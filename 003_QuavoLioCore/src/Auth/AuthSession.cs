@@ -2,4 +2,4 @@ namespace QuavoLio.Core.Auth;
 
 public sealed record AuthSession(
     bool IsAuthenticated,
-    AuthUser? User);
+    AuthUser? User = null);

@@ -5,5 +5,5 @@ public sealed record SessionRestoreOutcome(
     AuthSession? Session,
     string? Message)
 {
-    public bool IsTerminal => Kind is SessionRestoreKind.RestoreSucceeded or SessionRestoreKind.RreAccepted;
+    public bool IsTerminal => Kind is SessionRestoreKind.Authenticated or SessionRestoreKind.SignInRequired;
 }

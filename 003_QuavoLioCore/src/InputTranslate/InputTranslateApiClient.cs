@@ -275,7 +275,7 @@ public sealed class InputTranslateApiClient : IInputTranslateApiClient
             {
                 AuthFailureKind.Network => LookupFailureKind.Network,
                 AuthFailureKind.Timeout => LookupFailureKind.Timeout,
-                AuthFailureKind.Server => LookupFailureKind.Server,
+                AuthFailureKind.ServerError => LookupFailureKind.Server,
                 _ => LookupFailureKind.Unauthorized
             };
             health.Failed(operation,
@@ -435,7 +435,7 @@ public sealed class InputTranslateApiClient : IInputTranslateApiClient
             Retryable = kind is LookupFailureKind.RateLimited or LookupFailureKind.Server,
             Quota = rateLimited ? failure.Quota : null
         };
-        return new LookupException(kind, normalized.Message, status, Raw: normalized);
+        return new LookupException(kind, normalized.Message, status, failure: normalized);
     }
 
     private static LookupException TimeoutFailure(string phase, Exception error) =>
@@ -448,10 +448,10 @@ public sealed class InputTranslateApiClient : IInputTranslateApiClient
         Exception? error = null) =>
         new(kind,
             message,
-            Raw: new LookupFailure(
+            failure: new LookupFailure(
                 kind,
                 code,
                 message,
                 kind is LookupFailureKind.Timeout or LookupFailureKind.Network or LookupFailureKind.Server),
-            InnerException: error);
+            innerException: error);
 }

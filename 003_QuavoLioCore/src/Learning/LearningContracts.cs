@@ -32,9 +32,9 @@ public sealed class LearningApiException : Exception
 
 /// <summary>
 /// Pure classifier mapping an enrollment failure to its user-facing kind, in
-/// priority order: AuthExpired (401) > NoUsername (422) >
-/// NetworkUnreachable (transport failure) > InvalidResponse (2xx with a
-/// malformed body) > ServerRejected (any other learning API failure) > Unknown.
+/// priority order: Unauthenticated (401) > InvalidEntry (422) >
+/// Network (transport failure) > InvalidResponse (2xx with a
+/// malformed body) > Unavailable (any other learning API failure, or an unknown one).
 /// Never throws, never reads the clipboard or secret store.
 /// </summary>
 public static class EnrollmentFailureClassifier
@@ -46,13 +46,13 @@ public static class EnrollmentFailureClassifier
             switch (apiError.StatusCode)
             {
                 case HttpStatusCode.Unauthorized:
-                    return EnrollmentFailureKind.AuthExpired;
+                    return EnrollmentFailureKind.Unauthenticated;
                 case HttpStatusCode.UnprocessableEntity:
-                    return EnrollmentFailureKind.NoUsername;
+                    return EnrollmentFailureKind.InvalidEntry;
                 default:
                     if (apiError.InnerException is HttpRequestException or IOException)
                     {
-                        return EnrollmentFailureKind.NetworkUnreachable;
+                        return EnrollmentFailureKind.Network;
                     }
                     if (apiError.InnerException is JsonException or NotSupportedException &&
                         apiError.StatusCode is { } s &&
@@ -60,15 +60,15 @@ public static class EnrollmentFailureClassifier
                     {
                         return EnrollmentFailureKind.InvalidResponse;
                     }
-                    return EnrollmentFailureKind.ServerRejected;
+                    return EnrollmentFailureKind.Unavailable;
             }
         }
 
         if (error is HttpRequestException or IOException)
         {
-            return EnrollmentFailureKind.NetworkUnreachable;
+            return EnrollmentFailureKind.Network;
         }
 
-        return EnrollmentFailureKind.Unknown;
+        return EnrollmentFailureKind.Unavailable;
     }
 }

@@ -10,7 +10,14 @@ public sealed record TranslationEntry(
     Uri PronunciationUrl,
     string? PronunciationLang = null,
     string? DetectedLanguageName = null,
-    string? LookupLang = null);
+    string? LookupLang = null)
+{
+    /// <summary>A headword with its meaning: the content that pronunciation and learning need.</summary>
+    public bool HasWordContent => !string.IsNullOrWhiteSpace(Headword) && !string.IsNullOrWhiteSpace(Meaning);
+
+    /// <summary>Word content, or a sentence translation alone.</summary>
+    public bool HasContent => HasWordContent || !string.IsNullOrWhiteSpace(SentenceTranslation);
+}
 
 public sealed record LookupResponse(
     string RequestId,
@@ -37,19 +44,6 @@ public sealed record LookupQuotaSnapshot(
     DateTimeOffset ResetAt)
 {
     public bool IsValid => Used >= 0 && Limit > 0 && Remaining == Math.Max(Limit - Used, 0);
-}
-
-public enum LookupFailureKind
-{
-    Config,
-    Transport,
-    BackendSetup,
-    ClientAuthentication,
-    Limited,
-    ServerDenial,
-    ProtocolViolation,
-    ResponseIntegrity,
-    PresentationIntegrity,
 }
 
 public sealed record LookupFailure(

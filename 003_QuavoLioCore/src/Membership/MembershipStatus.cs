@@ -35,3 +35,5 @@ public interface IMembershipStatusService
     Task<MembershipStatus> FetchStatusAsync(
         CancellationToken cancellationToken);
 }
+
+public sealed record MembershipPlan(MembershipPlanCode Code);

@@ -149,7 +149,7 @@ namespace QuavoLio.Core.Networking
             catch (AuthException exception)
             {
                 authorization.CheckRetirement();
-                health.Failed(operation, exception.Kind is AuthFailureKind.Offline
+                health.Failed(operation, exception.Kind is AuthFailureKind.Network
                     or AuthFailureKind.Timeout or AuthFailureKind.ServiceUnavailable
                     ? ProductNetworkFailure.Offline
                     : ProductNetworkFailure.AuthenticationRequired);
@@ -331,15 +331,15 @@ namespace QuavoLio.Core.Networking
             {
                 HttpStatusCode.TooManyRequests => new LookupFailure(
                     LookupFailureKind.RateLimited, "lookup_rate_limited",
-                    "Lookup was rate limited.", Retriable: true)
+                    "Lookup was rate limited.", Retryable: true)
                 { RetryAfterSeconds = retryAfterSeconds },
                 HttpStatusCode.Unauthorized => new LookupFailure(
                     LookupFailureKind.Unauthorized, "lookup_unauthorized",
-                    "Lookup authorization failed.", Retriable: false),
+                    "Lookup authorization failed.", Retryable: false),
                 _ => new LookupFailure(
                     LookupFailureKind.Server, "lookup_http_error",
                     $"Lookup failed with HTTP {(int)statusCode}.",
-                    Retriable: (int)statusCode >= 500)
+                    Retryable: (int)statusCode >= 500)
             };
             if (LookupFailureParser.TryParseFailure(
                 await response.Content.ReadAsStringAsync(cancellationToken), fallback.Code,

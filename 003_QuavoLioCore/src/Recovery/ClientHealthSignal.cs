@@ -65,7 +65,7 @@ public sealed record ClientHealthSignal
             ClientHealthFailureCategory.Offline =>
                 subsystem is
                     ClientHealthSubsystem.Session or
-                    ClientHealthSubsystem.Lookup,
+                    ClientHealthSubsystem.Network,
             ClientHealthFailureCategory.CaptureUnavailable =>
                 subsystem == ClientHealthSubsystem.Capture,
             ClientHealthFailureCategory.HookUnavailable =>

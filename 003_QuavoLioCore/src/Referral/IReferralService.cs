@@ -8,7 +8,8 @@ public enum ReferralFailureKind
     Unavailable,
     Http,
     Auth,
-    Network
+    Network,
+    Timeout
 }
 
 public interface IReferralService

@@ -139,6 +139,13 @@ public sealed record SelectTranslationFieldDeltaEvent
 public sealed record SelectTranslationCompletedEvent
     : SelectTranslationStreamEvent
 {
+    public SelectTranslationCompletedEvent(
+        SelectTranslationCompletion Completion
+    ) : base(Completion.Seq)
+    {
+        this.Completion = Completion;
+    }
+
     public SelectTranslationCompletion Completion { get; init; }
 
     public override bool IsTerminal => true;
@@ -174,6 +181,13 @@ public sealed record SelectTranslationCompletedEvent
 public sealed record SelectTranslationErrorEvent
     : SelectTranslationStreamEvent
 {
+    public SelectTranslationErrorEvent(
+        SelectTranslationStreamFailure Failure
+    ) : base(Failure.Seq)
+    {
+        this.Failure = Failure;
+    }
+
     public SelectTranslationStreamFailure Failure { get; init; }
 
     public override bool IsTerminal => true;

@@ -53,7 +53,7 @@ public static class VocabularyLanguageNames
     {
         var canonical = CanonicalCode(code);
         return canonical is not null && Names.TryGetValue(canonical, out var names)
-            ? AppLanguageRuntime.Language == AppLanguage.Chinese
+            ? AppLanguageRuntime.Language == AppLanguage.SimplifiedChinese
                 ? names.Chinese
                 : names.English
             : null;

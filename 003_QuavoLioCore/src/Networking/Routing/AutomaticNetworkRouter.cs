@@ -30,6 +30,29 @@ public sealed class AutomaticNetworkRouter : IAsyncDisposable
     private int sleepGeneration;
     private int queryGeneration;
 
+    public AutomaticNetworkRouter(
+        NetworkRouteStore store,
+        Func<CancellationToken, Task<INetworkProbeSession>> makeSession,
+        bool enabled = true,
+        bool shadow = false,
+        TimeProvider? timeProvider = null,
+        Func<double>? clock = null,
+        Func<double>? random = null,
+        Func<TimeSpan, CancellationToken, Task>? delay = null,
+        Action<string>? log = null)
+    {
+        this.store = store ?? throw new ArgumentNullException(nameof(store));
+        this.makeSession = makeSession ?? throw new ArgumentNullException(nameof(makeSession));
+        this.timeProvider = timeProvider ?? TimeProvider.System;
+        this.clock = clock ?? SystemSeconds;
+        this.random = random ?? Random.Shared.NextDouble;
+        this.delay = delay ?? SystemDelay;
+        this.log = log;
+        Enabled = enabled;
+        Shadow = shadow;
+        lifetimeToken = lifetime.Token;
+    }
+
     public bool Enabled { get; }
 
     public bool Shadow { get; }
@@ -116,7 +139,7 @@ public sealed class AutomaticNetworkRouter : IAsyncDisposable
 
     public void ProxySettingsChanged(NetworkConnectionMode mode)
     {
-        if (mode == NetworkConnectionMode.Proxy) ConnectionModeChanged();
+        if (mode == NetworkConnectionMode.System) ConnectionModeChanged();
     }
 
     public void WifiNetworkChanged(string? interfaceId)
@@ -443,8 +466,8 @@ public sealed class AutomaticNetworkRouter : IAsyncDisposable
         return error as RouteProbeException ?? new RouteProbeException(
             error is OperationCanceledException
                 ? RouteProbeFailureKind.Interrupted
-                : RouteProbeFailureKind.ProtocolError,
-            innerException: error);
+                : RouteProbeFailureKind.Contract,
+            error: error);
     }
 
     private void Emit(string message)

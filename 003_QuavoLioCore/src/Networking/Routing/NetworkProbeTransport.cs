@@ -76,7 +76,7 @@ public sealed class NetworkProbeTransport : INetworkProbeSession
             using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, linked.Token).ConfigureAwait(false);
             headersReceived = true;
             retry = RetryAfter(response.Headers.TryGetValues("Retry-After", out var values) ? values.FirstOrDefault() : null, timeProvider.GetUtcNow());
-            responseFailure = response.StatusCode == HttpStatusCode.OK ? null : new(response.StatusCode == HttpStatusCode.TooManyRequests || (int)response.StatusCode >= 500 ? RouteProbeFailureKind.Failure : RouteProbeFailureKind.Contract, retry);
+            responseFailure = response.StatusCode == HttpStatusCode.OK ? null : new(response.StatusCode == HttpStatusCode.TooManyRequests || (int)response.StatusCode >= 500 ? RouteProbeFailureKind.Service : RouteProbeFailureKind.Contract, retry);
             if (responseFailure is not null) throw responseFailure;
             if (!string.Equals(response.Content.Headers.ContentType?.MediaType, "application/json", StringComparison.OrdinalIgnoreCase)
                 || response.RequestMessage?.RequestUri is { } requestUri && requestUri != uri) throw new RouteProbeException(RouteProbeFailureKind.Contract, retry);
@@ -102,7 +102,7 @@ public sealed class NetworkProbeTransport : INetworkProbeSession
             catch (JsonException error) { throw new RouteProbeException(RouteProbeFailureKind.Contract, retry, error); }
             linked.Token.ThrowIfCancellationRequested();
             if (connectionAttempts() <= before) throw new RouteProbeException(RouteProbeFailureKind.Metrics, retry);
-            return new(route, ProbeConnection.Fresh, timeProvider.GetElapsedTime(start).TotalMilliseconds, false,
+            return new(route, ProbeConnection.Cold, timeProvider.GetElapsedTime(start).TotalMilliseconds, false,
                 "http/" + response.Version, Interlocked.Read(ref sentBodyBytes), received, 1, false);
         }
         catch (RouteProbeException error) when (cancellationToken.IsCancellationRequested || lifetimeToken.IsCancellationRequested)
@@ -116,14 +116,14 @@ public sealed class NetworkProbeTransport : INetworkProbeSession
             if (cancellationToken.IsCancellationRequested || lifetimeToken.IsCancellationRequested)
                 throw new RouteProbeException(RouteProbeFailureKind.Interrupted, 0, error);
             var elapsed = timeProvider.GetElapsedTime(start).TotalMilliseconds;
-            throw new RouteProbeException(!headersReceived && deadline.IsCancellationRequested && elapsed >= 4950 ? RouteProbeFailureKind.Unreachable : RouteProbeFailureKind.Failure, retry, error);
+            throw new RouteProbeException(!headersReceived && deadline.IsCancellationRequested && elapsed >= 4950 ? RouteProbeFailureKind.Unreachable : RouteProbeFailureKind.Service, retry, error);
         }
         catch (Exception error) when (error is HttpRequestException or IOException or ObjectDisposedException)
         {
             if (responseFailure?.RetryAfterSeconds > 0) throw responseFailure;
             if (cancellationToken.IsCancellationRequested || lifetimeToken.IsCancellationRequested)
                 throw new RouteProbeException(RouteProbeFailureKind.Interrupted, 0, error);
-            throw new RouteProbeException(!headersReceived && IsUnreachable(error) ? RouteProbeFailureKind.Unreachable : RouteProbeFailureKind.Failure, retry, error);
+            throw new RouteProbeException(!headersReceived && IsUnreachable(error) ? RouteProbeFailureKind.Unreachable : RouteProbeFailureKind.Service, retry, error);
         }
     }
     private static bool IsUnreachable(Exception error)
