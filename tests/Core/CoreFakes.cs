@@ -10,10 +10,12 @@ namespace QuavoLio.Tests.Core;
 internal sealed class RouteHandler(Func<HttpRequestMessage, int, HttpResponseMessage> respond) : HttpMessageHandler
 {
     public List<HttpRequestMessage> Requests { get; } = [];
+    public List<string> Bodies { get; } = [];
 
     protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         Requests.Add(request);
+        Bodies.Add(request.Content?.ReadAsStringAsync(cancellationToken).Result ?? string.Empty);
         return Task.FromResult(respond(request, Requests.Count));
     }
 
