@@ -82,7 +82,7 @@ public sealed class CompatibilityAgentLauncher
                 sessionId,
                 protectedHost,
                 hostTrusted,
-                busyCompatible: true);
+                defaultDesktopAvailable: true);
             if (launchDecision != CompatibilityLaunchDecision.Allowed)
             {
                 return Failed(launchDecision);

@@ -9,12 +9,6 @@ using Microsoft.Win32.SafeHandles;
 
 namespace QuavoLio.Compatibility.Platform;
 
-public enum MachineUpdateTrustMode
-{
-    Authenticode,
-    SelfVerified
-}
-
 public interface IMachineUpdateTrustVerifier
 {
     bool VerifyManifest(
