@@ -2,8 +2,6 @@ using Platform = QuavoLio.Compatibility.Platform;
 
 namespace QuavoLio.Compatibility.Service;
 
-internal enum CompatibilitySessionChangeKind { Logoff, RemoteConnect, ConsoleConnect, Terminate }
-
 internal readonly record struct CompatibilitySessionChangeDecision(
     bool StopTriggerAcceptance,
     bool CancelGeneration,

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Security.Cryptography;
 using QuavoLio.Compatibility.Platform;
 using QuavoLio.Compatibility.Protocol;
@@ -19,33 +18,10 @@ public class MachineUpdateTests : IDisposable
         Directory.Delete(root, recursive: true);
     }
 
-    private MachineUpdateTrustVerifier Trust(RSA signer) => new(MachineUpdateTrustConfiguration.CreateSelfVerified(
-        new Dictionary<string, string> { ["test"] = Convert.ToBase64String(signer.ExportSubjectPublicKeyInfo()) }));
+    private static MachineUpdateTrustVerifier Trust(RSA signer) => SignedPackage.Trust(signer);
 
-    /// <summary>Lays out and signs a package; <paramref name="tamper"/> may change it after signing.</summary>
-    private (string Path, MachineUpdateBegin Begin) Package(Func<string, byte[], byte[]>? tamper = null, string? extra = null)
-    {
-        var files = Allowlist.ToDictionary(name => name, name => System.Text.Encoding.UTF8.GetBytes("content of " + name));
-        var manifest = new MachineUpdateManifest(MachineUpdateProduct.QuavoLioCompatibility, MachineUpdateChannel.Stable,
-            new MachineVersion(1, 2, 0, 0), 4, 4,
-            files.Select(pair => new MachineUpdateManifestFile(pair.Key, pair.Value.Length, Convert.ToHexString(SHA256.HashData(pair.Value)))).ToArray())
-            .ToCanonicalBytes();
-        var path = System.IO.Path.Combine(root, $"{Guid.NewGuid():N}.zip");
-        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
-        {
-            void Add(string name, byte[] bytes)
-            {
-                using var stream = zip.CreateEntry(name).Open();
-                stream.Write(tamper?.Invoke(name, bytes) ?? bytes);
-            }
-            Add(MachineUpdatePackageVerifier.ManifestName, manifest);
-            Add(MachineUpdatePackageVerifier.SignatureName, MachineUpdateSignature.Create(manifest, key, "test"));
-            foreach (var (name, bytes) in files) Add("payload/" + (extra is not null && name == Allowlist[0] ? extra : name), bytes);
-        }
-        var package = File.ReadAllBytes(path);
-        return (path, new MachineUpdateBegin(Guid.NewGuid(), MachineUpdateProduct.QuavoLioCompatibility, MachineUpdateChannel.Stable,
-            new MachineVersion(1, 2, 0, 0), 4, 4, package.Length, SHA256.HashData(package)));
-    }
+    private (string Path, MachineUpdateBegin Begin) Package(Func<string, byte[], byte[]>? tamper = null, string? extra = null) =>
+        SignedPackage.Build(root, key, Allowlist, tamper, extra);
 
     private Task VerifyAsync((string Path, MachineUpdateBegin Begin) package, MachineUpdateTrustVerifier trust, string target) =>
         new MachineUpdatePackageVerifier(Allowlist, trust).VerifyAndExtractAsync(package.Path, target, package.Begin, new MachineVersion(1, 1, 0, 0), CancellationToken.None);
