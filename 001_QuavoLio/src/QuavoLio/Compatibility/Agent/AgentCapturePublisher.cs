@@ -126,7 +126,7 @@ internal sealed class AgentCapturePublisher
 
     public ValueTask PublishOrdinaryAsync(Guid generation, PhysicalTriggerSnapshot trigger, CancellationToken cancellationToken)
     {
-        if (trigger.SessionId != sessionId || trigger.Disposition != ForegroundDisposition.Normal)
+        if (trigger.SessionId != sessionId || trigger.Disposition != ForegroundDisposition.Ordinary)
         {
             throw new CompatibilityProtocolException("The ordinary trigger snapshot is invalid.");
         }

@@ -15,8 +15,8 @@ internal sealed class AgentCaptureSource : IAgentCaptureSource
     public async ValueTask<AgentCaptureOutcome> CaptureAsync(Platform.PhysicalTriggerSnapshot trigger,
         CancellationToken cancellationToken)
     {
-        if (trigger.Disposition != Platform.ForegroundDisposition.UnrestrictedElevated)
-            return new(null, Protocol.RuntimeFailureCategory.CompatibilityGate);
+        if (trigger.Disposition != Platform.ForegroundDisposition.ElevatedEligible)
+            return new(null, Protocol.RuntimeFailureCategory.UnsupportedForeground);
 
         CaptureRequest request = new(trigger.PointerX, trigger.PointerY, false, false);
         CaptureResult result = await service.CaptureAsync(request).AsTask(cancellationToken).ConfigureAwait(false);
@@ -32,13 +32,13 @@ internal sealed class AgentCaptureSource : IAgentCaptureSource
             {
                 System.Security.Cryptography.CryptographicOperations.ZeroMemory(png);
                 return new(null, rotation is null
-                    ? Protocol.RuntimeFailureCategory.TransferIntegrity
-                    : Protocol.RuntimeFailureCategory.TransferSize);
+                    ? Protocol.RuntimeFailureCategory.InvalidFrame
+                    : Protocol.RuntimeFailureCategory.OutputTooLarge);
             }
 
             return new AgentCaptureOutcome(new AgentCaptureSnapshot(png, result.Width, result.Height,
                 result.HotspotX, result.HotspotY, result.Dpi, provider.Value, rotation.Value,
-                result.CaptureUs, result.NormalizeUs, result.EncodeUs), Protocol.RuntimeFailureCategory.CaptureFailed);
+                result.CaptureUs, result.NormalizeUs, result.EncodeUs), Protocol.RuntimeFailureCategory.System);
         }
         finally { result.ClearPngBytes(); }
     }
@@ -71,12 +71,12 @@ internal sealed class AgentCaptureSource : IAgentCaptureSource
     /// <summary>Sanitises native categories into the protocol's small, fixed taxonomy.</summary>
     private static Protocol.RuntimeFailureCategory MapFailure(CaptureError error, int nativeCode) => error switch
     {
-        CaptureError.ProviderUnavailable or CaptureError.CaptureNotAvailable => Protocol.RuntimeFailureCategory.Unsupported,
-        CaptureError.SystemError when nativeCode == 5 => Protocol.RuntimeFailureCategory.AccessDenied,
-        CaptureError.InvalidGeometry => Protocol.RuntimeFailureCategory.Geometry,
-        CaptureError.OutputTooLarge or CaptureError.PngTooLarge => Protocol.RuntimeFailureCategory.TransferSize,
-        CaptureError.InvalidFrame => Protocol.RuntimeFailureCategory.TransferIntegrity,
-        CaptureError.EncodeFailed => Protocol.RuntimeFailureCategory.Encode,
-        _ => Protocol.RuntimeFailureCategory.CaptureFailed
+        CaptureError.ProviderUnavailable or CaptureError.CaptureNotAvailable => Protocol.RuntimeFailureCategory.CaptureUnavailable,
+        CaptureError.SystemError when nativeCode == 5 => Protocol.RuntimeFailureCategory.CaptureDenied,
+        CaptureError.InvalidGeometry => Protocol.RuntimeFailureCategory.InvalidGeometry,
+        CaptureError.OutputTooLarge or CaptureError.PngTooLarge => Protocol.RuntimeFailureCategory.OutputTooLarge,
+        CaptureError.InvalidFrame => Protocol.RuntimeFailureCategory.InvalidFrame,
+        CaptureError.EncodeFailed => Protocol.RuntimeFailureCategory.EncodeFailed,
+        _ => Protocol.RuntimeFailureCategory.System
     };
 }

@@ -29,7 +29,7 @@ internal sealed partial class AgentCopyPoster
             GetWindowThreadProcessId(foreground, out uint foregroundPid) != 0 &&
             foregroundPid == request.TargetPid &&
             Platform.WindowsTokenInspector.TryReadProcess(foregroundPid) is { } target &&
-            Platform.CompatibilityForegroundPolicy.Decide(agent, target) is Platform.ForegroundDisposition.UnrestrictedElevated
+            Platform.CompatibilityForegroundPolicy.Decide(agent, target) is Platform.ForegroundDisposition.ElevatedEligible
             && !IsModifierDown())
         {
             Input[] inputs = { Keyboard(0x11, 0), Keyboard(0x43, 0), Keyboard(0x43, KeyUp), Keyboard(0x11, KeyUp) };

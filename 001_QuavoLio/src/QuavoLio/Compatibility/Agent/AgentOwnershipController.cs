@@ -35,14 +35,14 @@ internal sealed class AgentOwnershipController
     {
         switch (request.Operation)
         {
-            case RuntimeOperation.PrepareOwnership:
+            case RuntimeOperation.OwnershipPrepared:
                 var prepared = RuntimePayloadCodec.DecodeOwnershipPrepare(request.Payload);
                 trigger.SetShortcutTarget(prepared.ShortcutTarget);
                 if (!await trigger.PrepareAsync(prepared.Epoch, prepared.Shortcut, prepared.EffectiveRegionShortcut, cancellationToken).ConfigureAwait(false))
                     return null;
                 lock (gate) { preparedEpoch = prepared.Epoch; committed = false; }
-                return Response(request, RuntimeOperation.PrepareOwnership, prepared.Epoch);
-            case RuntimeOperation.CommitOwnership:
+                return Response(request, RuntimeOperation.OwnershipPrepared, prepared.Epoch);
+            case RuntimeOperation.OwnershipCommit:
                 var commit = RuntimePayloadCodec.DecodeOwnershipEpoch(request.Payload);
                 lock (gate)
                 {
@@ -50,7 +50,7 @@ internal sealed class AgentOwnershipController
                     committed = true;
                 }
                 return Response(request, RuntimeOperation.OwnershipCommitted, commit);
-            case RuntimeOperation.RevokeOwnership:
+            case RuntimeOperation.OwnershipYielded:
                 var revoke = RuntimePayloadCodec.DecodeOwnershipEpoch(request.Payload);
                 lock (gate)
                 {
@@ -58,7 +58,7 @@ internal sealed class AgentOwnershipController
                     preparedEpoch = revoke;
                     committed = false;
                 }
-                return Response(request, RuntimeOperation.RevokeOwnership, revoke);
+                return Response(request, RuntimeOperation.OwnershipYielded, revoke);
             default: return null;
         }
     }

@@ -105,7 +105,7 @@ internal sealed class AgentRuntimeSession : IDisposable
         try
         {
             await runtimeServer.PublishAsync(new RuntimeFrame(
-                RuntimeOperation.CloseOverlay,
+                RuntimeOperation.OverlayClose,
                 1,
                 command.SessionId,
                 RuntimeFlags.None,
@@ -127,7 +127,7 @@ internal sealed class AgentRuntimeSession : IDisposable
         try
         {
             await runtimeServer.PublishAsync(new RuntimeFrame(
-                RuntimeOperation.TriggerSnapshot,
+                RuntimeOperation.RegionTrigger,
                 1,
                 command.SessionId,
                 RuntimeFlags.None,
@@ -161,37 +161,7 @@ internal sealed class AgentRuntimeSession : IDisposable
                         command.SessionId,
                         RuntimeFlags.None,
                         Guid.NewGuid(),
-                        RuntimePayloadCodec.EncodeRegionGesture(new RuntimeRegionGesture(
-                            region.ScreenX,
-                            region.ScreenY,
-                            region.MonitorHandle,
-                            region.MonitorLeft,
-                            region.MonitorTop,
-                            region.MonitorRight,
-                            region.MonitorBottom,
-                            region.WorkLeft,
-                            region.WorkTop,
-                            region.WorkRight,
-                            region.WorkBottom,
-                            region.Dpi,
-                            region.TriggerQpc,
-                            region.QpcFrequency,
-                            region.ForegroundProcessId,
-                            region.WindowHandle,
-                            region.WindowLeft,
-                            region.WindowTop,
-                            region.WindowRight,
-                            region.WindowBottom,
-                            region.LogicalClientLeft,
-                            region.LogicalClientTop,
-                            region.LogicalClientRight,
-                            region.LogicalClientBottom,
-                            region.PhysicalStartX,
-                            region.PhysicalStartY,
-                            region.PhysicalEndX,
-                            region.PhysicalEndY,
-                            region.PhysicalRightMouseStartQpc,
-                            region.PhysicalRightMouseEndQpc)));
+                        RuntimePayloadCodec.EncodeRegionGesture(region.Gesture));
                     await runtimeServer.PublishAsync(frame, lifetime.Token).ConfigureAwait(false);
                 }
                 catch (Exception exception) when (exception is IOException or InvalidOperationException or CompatibilityProtocolException or OperationCanceledException)
@@ -215,9 +185,9 @@ internal sealed class AgentRuntimeSession : IDisposable
         pipe.Connect(2000);
         var payload = CompatibilityPayloadCodec.EncodeRuntimeReadiness(new RuntimeReadiness(
             4,
-            RuntimeCapability.AllDesktopAccessibility,
-            RuntimeReadinessFlags.InputRegistered | RuntimeReadinessFlags.Elevated
-            | RuntimeReadinessFlags.DefaultDesktop));
+            RuntimeCapabilities.Bridge,
+            RuntimeReadinessFlags.TriggerEndpoint | RuntimeReadinessFlags.RuntimeEndpoint
+            | RuntimeReadinessFlags.CapturePreflight));
         pipe.Write(payload);
         pipe.Flush();
     }

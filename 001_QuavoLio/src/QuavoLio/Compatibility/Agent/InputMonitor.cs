@@ -314,12 +314,12 @@ internal sealed partial class WinRtAgentInputMonitorBackend : IAgentInputMonitor
     public WinRtAgentInputMonitorBackend(RuntimeShortcutBinding shortcut, RuntimeShortcutBinding regionShortcut)
     {
         monitor = new NativePlatformService().CreateInputMonitorForShortcuts(
-            shortcut.Kind == RuntimeShortcutKind.KeyChord
+            shortcut.Kind == RuntimeShortcutKind.Combination
                 ? QuavoLio.Native.ShortcutKind.KeyChord
                 : QuavoLio.Native.ShortcutKind.SideButton,
             shortcut.ScanCode,
             shortcut.Modifiers,
-            regionShortcut.Kind == RuntimeShortcutKind.KeyChord
+            regionShortcut.Kind == RuntimeShortcutKind.Combination
                 ? QuavoLio.Native.ShortcutKind.KeyChord
                 : QuavoLio.Native.ShortcutKind.SideButton,
             regionShortcut.ScanCode,
@@ -392,11 +392,11 @@ internal sealed partial class WinRtAgentInputMonitorBackend : IAgentInputMonitor
             args.Phase switch
             {
                 QuavoLio.Native.RegionSelectionPhase.Pressed => RuntimeRegionPhase.Armed,
-                QuavoLio.Native.RegionSelectionPhase.Began => RuntimeRegionPhase.Begin,
-                QuavoLio.Native.RegionSelectionPhase.Changed => RuntimeRegionPhase.Update,
-                QuavoLio.Native.RegionSelectionPhase.Completed => RuntimeRegionPhase.Complete,
-                QuavoLio.Native.RegionSelectionPhase.Cancelled => RuntimeRegionPhase.Cancel,
-                _ => RuntimeRegionPhase.Idle,
+                QuavoLio.Native.RegionSelectionPhase.Began => RuntimeRegionPhase.Began,
+                QuavoLio.Native.RegionSelectionPhase.Changed => RuntimeRegionPhase.Changed,
+                QuavoLio.Native.RegionSelectionPhase.Completed => RuntimeRegionPhase.Completed,
+                QuavoLio.Native.RegionSelectionPhase.Cancelled => RuntimeRegionPhase.Cancelled,
+                _ => RuntimeRegionPhase.Armed,
             },
             args.StartX,
             args.StartY,
