@@ -6,6 +6,7 @@ using QuavoLio.Tests.Platform;
 
 namespace QuavoLio.Tests.Service;
 
+[Collection("Console")]
 public class ServiceTests : IDisposable
 {
     private const string Ada = "S-1-5-21-1-2-3-1001";
