@@ -1,8 +1,12 @@
 using System.Net;
 using QuavoLio.Core.Analytics;
 using QuavoLio.Core.Diagnostics;
+using QuavoLio.Core.Input;
 using QuavoLio.Core.Learning;
 using QuavoLio.Core.Lifecycle;
+using QuavoLio.Core.Networking;
+using QuavoLio.Core.Recovery;
+using QuavoLio.Core.Settings;
 using QuavoLio.Lookup.Contracts;
 
 namespace QuavoLio.Tests.Core;
@@ -46,6 +50,31 @@ public class RulesTests
         Assert.Equal(EnrollmentFailureKind.Unavailable, EnrollmentFailureClassifier.Classify(new InvalidOperationException()));
         Assert.True(StartupHealthPolicy.IsHealthyMode(QuavoLio.Core.Lifecycle.StartupMode.OneShotNormal));
         Assert.False(StartupHealthPolicy.IsHealthyMode(QuavoLio.Core.Lifecycle.StartupMode.Safe));
+    }
+
+    [Fact]
+    public void StartupShortcutSettingsAndHealthRulesHold()
+    {
+        var now = new DateTimeOffset(2026, 12, 18, 10, 0, 0, TimeSpan.Zero);
+        StartupAttempt Crashed(int minutesAgo) => new(1, Guid.NewGuid(), "1.0", now.AddMinutes(-minutesAgo), 0,
+            QuavoLio.Core.Lifecycle.StartupMode.Normal, StartupLaunchReason.ExplicitLaunch, null, null, null, null, null);
+        var history = new StartupHealthHistory([Crashed(1), Crashed(2)]);
+        Assert.Equal(QuavoLio.Core.Lifecycle.StartupMode.Normal, history.SelectMode(now, QuavoLio.Core.Lifecycle.StartupMode.Normal));
+        history.ClassifyOpenAttempts();
+        Assert.Equal(QuavoLio.Core.Lifecycle.StartupMode.Safe, history.SelectMode(now, QuavoLio.Core.Lifecycle.StartupMode.Normal));
+        Assert.Equal(QuavoLio.Core.Lifecycle.StartupMode.Normal, history.SelectMode(now.AddMinutes(10), QuavoLio.Core.Lifecycle.StartupMode.Normal));
+
+        Assert.True(ShortcutPolicy.IsValid(ShortcutBinding.ValidatedSelectDefault));
+        Assert.Equal(ShortcutBinding.ValidatedDefault, ShortcutPolicy.Normalize(new ShortcutBinding(ShortcutKind.ModifierTap, 0x1D, ShortcutPolicy.Alt, "x"), ShortcutBinding.ValidatedDefault));
+        var settings = AppSettingsNormalizer.Normalize(AppSettings.Default with { NetworkConnectionMode = (NetworkConnectionMode)9 });
+        Assert.Equal((NetworkConnectionMode.System, AppSettingsNormalizer.CurrentSchemaVersion), (settings.NetworkConnectionMode, settings.SchemaVersion));
+
+        using var health = new ClientHealthReducer();
+        health.Report(new ClientHealthSignal(ClientHealthSubsystem.Network, 1, ClientHealthStatus.Failed, ClientHealthFailureCategory.Offline));
+        Assert.Equal(ClientHealthKind.Offline, health.State.Kind);
+        health.Report(new ClientHealthSignal(ClientHealthSubsystem.Network, 0, ClientHealthStatus.Healthy));
+        Assert.Equal(ClientHealthKind.Offline, health.State.Kind);
+        Assert.Throws<ArgumentException>(() => new ClientHealthSignal(ClientHealthSubsystem.Capture, 1, ClientHealthStatus.Failed, ClientHealthFailureCategory.Offline));
     }
 
     private sealed class MemoryJourney : IAnalyticsJourneyStateStore

@@ -49,6 +49,7 @@ public class ServicesTests
         await restored.RegisterAsync("bo@example.test", "pw", "123456", "INVITE", CancellationToken.None);
         Assert.Equal(("INVITE", "bo@example.test"), (api.LastInvitation, restored.Session.User!.Email));
         Assert.Equal(60, (await restored.SendEmailCodeAsync("bo@example.test", "reset", "en", CancellationToken.None)).CooldownSeconds);
+        await restored.ResetPasswordAsync("bo@example.test", "123456", "new", CancellationToken.None);
     }
 
     [Fact]
