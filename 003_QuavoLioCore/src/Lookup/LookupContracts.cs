@@ -134,7 +134,7 @@ public static class LookupFailureParser
             failure = Parse(body, fallbackCode, fallbackMessage);
             return true;
         }
-        catch (Exception exception) when (exception is JsonException or InvalidOperationException)
+        catch (JsonException)
         {
             return false;
         }
@@ -144,6 +144,18 @@ public static class LookupFailureParser
     public static LookupFailure ParseStreamFailure(string data) => Parse(data, null, null);
 
     private static LookupFailure Parse(string json, string? fallbackCode, string? fallbackMessage)
+    {
+        try
+        {
+            return ParseDocument(json, fallbackCode, fallbackMessage);
+        }
+        catch (Exception exception) when (exception is KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            throw new JsonException("The error body is malformed.", exception);
+        }
+    }
+
+    private static LookupFailure ParseDocument(string json, string? fallbackCode, string? fallbackMessage)
     {
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;

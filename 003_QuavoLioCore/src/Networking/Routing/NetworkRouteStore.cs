@@ -124,8 +124,20 @@ public sealed class NetworkRouteStore
         }
     }
 
-    private static NetworkRouteState Copy(NetworkRouteState value) =>
-        JsonSerializer.Deserialize<NetworkRouteState>(JsonSerializer.Serialize(value, JsonOptions), JsonOptions)!;
+    private static NetworkRouteState Copy(NetworkRouteState value) => new()
+    {
+        Preferred = value.Preferred,
+        NextEvaluation = value.NextEvaluation,
+        CompletedAt = value.CompletedAt,
+        InProgress = value.InProgress,
+        LastObservedTime = value.LastObservedTime,
+        UploadBackoff = new RouteBackoff
+        {
+            Failures = value.UploadBackoff.Failures,
+            FailedUntil = value.UploadBackoff.FailedUntil,
+            RetryAfterUntil = value.UploadBackoff.RetryAfterUntil
+        }
+    };
 }
 
 /// <summary>Turns probe rounds into votes, and votes into a preferred route.</summary>
