@@ -35,7 +35,7 @@ internal sealed class AgentRuntimePipeServer
     /// <summary>The pipe exists when this returns; the task ends with the connection.</summary>
     public Task RunAsync(CancellationToken cancellationToken) => ServeAsync(CreatePipe(), cancellationToken);
 
-    internal async Task ServeAsync(Stream pipe, CancellationToken cancellationToken)
+    private async Task ServeAsync(Stream pipe, CancellationToken cancellationToken)
     {
         await using (pipe)
         {
