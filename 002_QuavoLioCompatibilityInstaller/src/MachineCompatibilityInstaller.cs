@@ -38,7 +38,7 @@ internal sealed class MachineCompatibilityInstaller(
             File.Copy(Path.Combine(packageRoot, name), Path.Combine(slot, name), overwrite: true);
         }
         var binaryPath = $"\"{hostPath}\" --service";
-        if (ServiceController.GetServices().Any(service => service.ServiceName == ServiceName))
+        if (ServiceExists())
             ServiceControl("config", ServiceName, "binPath=", binaryPath, "start=", "auto", "obj=", "LocalSystem");
         else
             ServiceControl("create", ServiceName, "binPath=", binaryPath, "start=", "auto", "obj=", "LocalSystem");
@@ -51,7 +51,7 @@ internal sealed class MachineCompatibilityInstaller(
     {
         using var machineOperation = CompatibilityMachineOperationLock.Acquire();
         StopService();
-        if (ServiceController.GetServices().Any(service => service.ServiceName == ServiceName))
+        if (ServiceExists())
             ServiceControl("delete", ServiceName);
         if (Directory.Exists(CompatibilityPathPolicy.ProtectedRoot))
             Directory.Delete(CompatibilityPathPolicy.ProtectedRoot, recursive: true);
@@ -86,9 +86,12 @@ internal sealed class MachineCompatibilityInstaller(
         }
     }
 
+    private static bool ServiceExists() =>
+        ServiceController.GetServices().Any(service => service.ServiceName == ServiceName);
+
     private static void StopService()
     {
-        if (!ServiceController.GetServices().Any(service => service.ServiceName == ServiceName)) return;
+        if (!ServiceExists()) return;
         using var controller = new ServiceController(ServiceName);
         if (controller.Status == ServiceControllerStatus.Stopped) return;
         controller.Stop();
