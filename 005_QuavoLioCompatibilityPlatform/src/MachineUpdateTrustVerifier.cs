@@ -49,11 +49,18 @@ public sealed class MachineUpdateTrustVerifier : IMachineUpdateTrustVerifier
         }
     }
 
+    /// <summary>
+    /// Code that a verified manifest lists by length and hash: self-verified builds trust it through
+    /// the manifest; Authenticode builds also require the publisher's signature on the product's own
+    /// files, as the installer does, and not on the runtime files beside them.
+    /// </summary>
     public bool IsTrustedCode(string path) =>
-        configuration.AllowsStandaloneCodeTrust && CompatibilityAuthenticodeVerifier.IsTrustedPublisher(path);
+        File.Exists(path) &&
+        (!configuration.AllowsStandaloneCodeTrust ||
+         !Path.GetFileName(path).StartsWith("QuavoLio.", StringComparison.Ordinal) ||
+         CompatibilityAuthenticodeVerifier.IsTrustedPublisher(path));
 
     /// <summary>A host in a protected slot, signed by the publisher where code is trusted standalone.</summary>
     public bool IsTrustedInstalledHost(string path) =>
-        CompatibilityPathPolicy.IsProtectedHost(path) &&
-        (configuration.AllowsStandaloneCodeTrust ? IsTrustedCode(path) : File.Exists(path));
+        CompatibilityPathPolicy.IsProtectedHost(path) && IsTrustedCode(path);
 }

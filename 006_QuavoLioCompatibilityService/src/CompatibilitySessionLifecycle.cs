@@ -47,11 +47,8 @@ internal sealed class CompatibilitySessionLifecycle : IDisposable
     {
         lock (gate)
         {
+            RemoveCrashedAgentLocked(caller.SessionId);
             var state = State(caller.SessionId);
-            if (records.TryGetValue(caller.SessionId, out var record) && record.Agent is { } agent && !isRunning(agent))
-            {
-                RemoveLocked(record, CompatibilityLifecycleTransition.AgentCrashed, CompatibilityFailureReason.RuntimeDisconnected);
-            }
             var value = state.Phase switch
             {
                 CompatibilitySessionPhase.On or CompatibilitySessionPhase.Stopping => AdministratorCompatibilityState.On,
@@ -70,6 +67,7 @@ internal sealed class CompatibilitySessionLifecycle : IDisposable
         CompatibilitySessionState state;
         lock (gate)
         {
+            RemoveCrashedAgentLocked(caller.SessionId);
             state = State(caller.SessionId);
             if (state.Phase == CompatibilitySessionPhase.On) return OwnedBy(caller) ? null : CompatibilityErrorCode.CrossSession;
             if (!state.TryBeginStart()) return Refusal(state.Phase);
@@ -94,7 +92,8 @@ internal sealed class CompatibilitySessionLifecycle : IDisposable
                 else if (error == CompatibilityErrorCode.UnavailableForAccount) state.MarkUnavailable();
                 else states[caller.SessionId] = new CompatibilitySessionState();
             }
-            Log(caller.SessionId, CompatibilityLifecycleTransition.AgentStopped, CompatibilityFailureReason.IdentityMismatch);
+            Log(caller.SessionId, CompatibilityLifecycleTransition.AgentStopped,
+                result.Succeeded ? CompatibilityFailureReason.IdentityMismatch : CompatibilityFailureReason.None);
             return error;
         }
         var process = result.Process!;
@@ -179,7 +178,7 @@ internal sealed class CompatibilitySessionLifecycle : IDisposable
         {
             if (!records.TryGetValue(sessionId, out var record)) return;
             var kind = releaseMediumOwnership ? CompatibilitySessionChangeKind.Logoff : CompatibilitySessionChangeKind.Lock;
-            Apply(record, CompatibilitySessionChangeCoordinator.Decide(kind, record.UserSid, record.UserSid));
+            Apply(record, CompatibilitySessionChangeCoordinator.Decide(kind, record.UserSid, record.UserSid), CompatibilityFailureReason.None);
         }
         Log(sessionId, CompatibilityLifecycleTransition.SessionSuspended, CompatibilityFailureReason.None);
     }
@@ -190,7 +189,8 @@ internal sealed class CompatibilitySessionLifecycle : IDisposable
         lock (gate)
         {
             if (!records.TryGetValue(sessionId, out var record)) return;
-            Apply(record, CompatibilitySessionChangeCoordinator.Decide(CompatibilitySessionChangeKind.ConsoleConnect, record.UserSid, readSessionUser(sessionId)));
+            Apply(record, CompatibilitySessionChangeCoordinator.Decide(CompatibilitySessionChangeKind.ConsoleConnect, record.UserSid, readSessionUser(sessionId)),
+                CompatibilityFailureReason.IdentityMismatch);
         }
         Log(sessionId, CompatibilityLifecycleTransition.SessionReconnected, CompatibilityFailureReason.None);
     }
@@ -208,11 +208,12 @@ internal sealed class CompatibilitySessionLifecycle : IDisposable
         }
     }
 
-    private void Apply(CompatibilitySessionRecord record, CompatibilitySessionChangeDecision decision)
+    /// <summary>Applies a session change; <paramref name="terminationReason"/> is logged when it ends the agent.</summary>
+    private void Apply(CompatibilitySessionRecord record, CompatibilitySessionChangeDecision decision, CompatibilityFailureReason terminationReason)
     {
         if (decision.TerminateAgent)
         {
-            RemoveLocked(record, CompatibilityLifecycleTransition.AgentStopped, decision.ReuseAgent ? CompatibilityFailureReason.None : CompatibilityFailureReason.IdentityMismatch);
+            RemoveLocked(record, CompatibilityLifecycleTransition.AgentStopped, terminationReason);
         }
         else if (decision.StopTriggerAcceptance)
         {
@@ -229,6 +230,15 @@ internal sealed class CompatibilitySessionLifecycle : IDisposable
         record.Agent?.Dispose();
         if (!state.TryMarkStopped()) states[record.SessionId] = new CompatibilitySessionState();
         Log(record.SessionId, transition, reason);
+    }
+
+    /// <summary>An agent that has exited is recorded as crashed, which turns its session Off.</summary>
+    private void RemoveCrashedAgentLocked(int sessionId)
+    {
+        if (records.TryGetValue(sessionId, out var record) && record.Agent is { } agent && !isRunning(agent))
+        {
+            RemoveLocked(record, CompatibilityLifecycleTransition.AgentCrashed, CompatibilityFailureReason.RuntimeDisconnected);
+        }
     }
 
     private CompatibilitySessionState State(int sessionId)

@@ -8,7 +8,7 @@ public class MachineUpdateTests : IDisposable
 {
     private readonly string root = Path.Combine(Path.GetTempPath(), $"quavolio-update-{Guid.NewGuid():N}");
     private readonly RSA key = RSA.Create(2048);
-    private static readonly string[] Allowlist = ["payload.json", "tools/readme.txt"];
+    private static readonly string[] Allowlist = ["payload.json", "tools/readme.txt", "QuavoLio.Compatibility.Service.dll"];
 
     public MachineUpdateTests() => Directory.CreateDirectory(root);
 
@@ -32,6 +32,7 @@ public class MachineUpdateTests : IDisposable
         var target = Path.Combine(root, "extracted");
         await VerifyAsync(Package(), Trust(key), target);
         Assert.Equal("content of tools/readme.txt", File.ReadAllText(Path.Combine(target, "tools", "readme.txt")));
+        Assert.True(File.Exists(Path.Combine(target, "QuavoLio.Compatibility.Service.dll")));
     }
 
     [Fact]
@@ -40,7 +41,7 @@ public class MachineUpdateTests : IDisposable
         using var stranger = RSA.Create(2048);
         await Assert.ThrowsAsync<MachineUpdateException>(() => VerifyAsync(Package(), Trust(stranger), Path.Combine(root, "a")));
         await Assert.ThrowsAsync<MachineUpdateException>(() => VerifyAsync(
-            Package((name, bytes) => name == "payload/payload.json" ? bytes.Select(b => (byte)(b ^ 1)).ToArray() : bytes), Trust(key), Path.Combine(root, "b")));
+            Package((name, bytes) => name == "payload/QuavoLio.Compatibility.Service.dll" ? bytes.Select(b => (byte)(b ^ 1)).ToArray() : bytes), Trust(key), Path.Combine(root, "b")));
         await Assert.ThrowsAsync<MachineUpdateException>(() => VerifyAsync(Package(extra: "other.dll"), Trust(key), Path.Combine(root, "c")));
         Assert.False(Directory.Exists(Path.Combine(root, "b")));
         var older = Package();

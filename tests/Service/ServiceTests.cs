@@ -16,6 +16,7 @@ public class ServiceTests : IDisposable
     private readonly List<string> launches = [];
     private string? sessionUser = Ada;
     private CompatibilityLaunchDecision decision = CompatibilityLaunchDecision.Allowed;
+    private bool agentRunning = true;
 
     public ServiceTests() => Directory.CreateDirectory(root);
 
@@ -28,7 +29,13 @@ public class ServiceTests : IDisposable
     /// <summary>The lifecycle as the service builds it, with the Windows launch, readiness pipe and session token handed in.</summary>
     private CompatibilityRequestDispatcher Dispatcher(IReadOnlyList<string>? allowlist = null)
     {
-        var lifecycle = new CompatibilitySessionLifecycle(
+        var updates = new MachineUpdateTransaction(new MachineUpdateStagingStore(Path.Combine(root, "staging")),
+            new MachineUpdatePackageVerifier(allowlist ?? ["payload.json"], SignedPackage.Trust(key)), () => new MachineVersion(1, 1, 0, 0));
+        return new CompatibilityRequestDispatcher(Lifecycle(), updates);
+    }
+
+    private CompatibilitySessionLifecycle Lifecycle() =>
+        new(
             (session, nonce) =>
             {
                 launches.Add(nonce);
@@ -39,11 +46,7 @@ public class ServiceTests : IDisposable
             (_, _, _, _) => Task.FromResult(new RuntimeReadiness(RuntimeProtocol.Version, RuntimeCapabilities.Bridge,
                 RuntimeReadinessFlags.RuntimeEndpoint | RuntimeReadinessFlags.TriggerEndpoint)),
             _ => sessionUser,
-            _ => true);
-        var updates = new MachineUpdateTransaction(new MachineUpdateStagingStore(Path.Combine(root, "staging")),
-            new MachineUpdatePackageVerifier(allowlist ?? ["payload.json"], SignedPackage.Trust(key)), () => new MachineVersion(1, 1, 0, 0));
-        return new CompatibilityRequestDispatcher(lifecycle, updates);
-    }
+            _ => agentRunning);
 
     private static Task<CompatibilityFrame> Send(CompatibilityRequestDispatcher dispatcher, CompatibilityOperation operation, byte[]? payload = null,
         CompatibilityCaller? caller = null, int session = 1) =>
@@ -162,9 +165,7 @@ public class ServiceTests : IDisposable
         Assert.True(CompatibilitySessionChangeCoordinator.Decide(CompatibilitySessionChangeKind.RemoteConnect, Ada, Ada).ReuseAgent);
         Assert.True(CompatibilitySessionChangeCoordinator.Decide(CompatibilitySessionChangeKind.ConsoleConnect, Ada, "S-1-5-21-9").TerminateAgent);
 
-        var lifecycle = new CompatibilitySessionLifecycle((_, _) => new(new CompatibilityAgentProcess(7001, IntPtr.Zero), CompatibilityLaunchDecision.Allowed, 0, Ada),
-            (_, _, _, _) => Task.FromResult(new RuntimeReadiness(4, RuntimeCapabilities.Bridge, RuntimeReadinessFlags.RuntimeEndpoint | RuntimeReadinessFlags.TriggerEndpoint)),
-            _ => sessionUser, _ => true);
+        var lifecycle = Lifecycle();
         Assert.Null(await lifecycle.StartAsync(Caller, CancellationToken.None));
         lifecycle.Suspend(1, releaseMediumOwnership: false);
         lifecycle.Resume(1);
@@ -175,5 +176,17 @@ public class ServiceTests : IDisposable
         Assert.Null(await lifecycle.StartAsync(Caller, CancellationToken.None));
         lifecycle.Suspend(1, releaseMediumOwnership: true);
         Assert.Null(lifecycle.GetDescriptor(Caller));
+    }
+
+    [Fact]
+    public async Task StartAfterTheAgentCrashedLaunchesANewAgent()
+    {
+        var lifecycle = Lifecycle();
+        Assert.Null(await lifecycle.StartAsync(Caller, CancellationToken.None));
+        agentRunning = false;
+        Assert.Null(await lifecycle.StartAsync(Caller, CancellationToken.None));
+        Assert.Equal(2, launches.Count);
+        agentRunning = true;
+        Assert.Equal(launches[1], lifecycle.GetDescriptor(Caller)!.EndpointNonce.ToString("N"));
     }
 }
