@@ -56,9 +56,10 @@ public class RulesTests
     public void StartupShortcutSettingsAndHealthRulesHold()
     {
         var now = new DateTimeOffset(2026, 12, 18, 10, 0, 0, TimeSpan.Zero);
-        StartupAttempt Crashed(int minutesAgo) => new(1, Guid.NewGuid(), "1.0", now.AddMinutes(-minutesAgo), 0,
-            QuavoLio.Core.Lifecycle.StartupMode.Normal, StartupLaunchReason.ExplicitLaunch, null, null, null, null, null);
-        var history = new StartupHealthHistory([Crashed(1), Crashed(2)]);
+        StartupAttempt Crashed(int minutesAgo, QuavoLio.Core.Lifecycle.StartupMode mode) => new(1, Guid.NewGuid(), "1.0", now.AddMinutes(-minutesAgo), 0,
+            mode, StartupLaunchReason.ExplicitLaunch, null, null, null, null, null);
+        // A login (Background) launch that crashed counts as a crash of a normal start.
+        var history = new StartupHealthHistory([Crashed(1, QuavoLio.Core.Lifecycle.StartupMode.Normal), Crashed(2, QuavoLio.Core.Lifecycle.StartupMode.Background)]);
         Assert.Equal(QuavoLio.Core.Lifecycle.StartupMode.Normal, history.SelectMode(now, QuavoLio.Core.Lifecycle.StartupMode.Normal));
         history.ClassifyOpenAttempts();
         Assert.Equal(QuavoLio.Core.Lifecycle.StartupMode.Safe, history.SelectMode(now, QuavoLio.Core.Lifecycle.StartupMode.Normal));

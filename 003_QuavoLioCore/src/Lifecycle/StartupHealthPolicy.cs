@@ -29,7 +29,7 @@ public static class StartupHealthPolicy
     }
 
     public static bool IsHealthyMode(StartupMode mode) =>
-        mode is StartupMode.Normal or StartupMode.OneShotNormal;
+        mode is StartupMode.Normal or StartupMode.Background or StartupMode.OneShotNormal;
 
     public static bool IsLeaseValid(
         StartupOneShotLease lease,
