@@ -11,6 +11,7 @@ public class ServiceTests : IDisposable
 {
     private const string Ada = "S-1-5-21-1-2-3-1001";
     private static readonly CompatibilityCaller Caller = new(4242, 1, Ada);
+    private static readonly string[] Payload = ["payload.json", "QuavoLio.Compatibility.Service.dll"];
     private readonly string root = Path.Combine(Path.GetTempPath(), $"quavolio-service-{Guid.NewGuid():N}");
     private readonly RSA key = RSA.Create(2048);
     private readonly List<string> launches = [];
@@ -27,10 +28,10 @@ public class ServiceTests : IDisposable
     }
 
     /// <summary>The lifecycle as the service builds it, with the Windows launch, readiness pipe and session token handed in.</summary>
-    private CompatibilityRequestDispatcher Dispatcher(IReadOnlyList<string>? allowlist = null)
+    private CompatibilityRequestDispatcher Dispatcher()
     {
         var updates = new MachineUpdateTransaction(new MachineUpdateStagingStore(Path.Combine(root, "staging")),
-            new MachineUpdatePackageVerifier(allowlist ?? ["payload.json"], SignedPackage.Trust(key)), () => new MachineVersion(1, 1, 0, 0));
+            new MachineUpdatePackageVerifier(Payload, SignedPackage.Trust(key)), () => new MachineVersion(1, 1, 0, 0));
         return new CompatibilityRequestDispatcher(Lifecycle(), updates);
     }
 
@@ -139,16 +140,16 @@ public class ServiceTests : IDisposable
             return (await Send(dispatcher, CompatibilityOperation.CommitSignedUpdate, MachineUpdatePayloadCodec.EncodeIdentity(package.Begin.TransactionId))).Operation;
         }
 
-        Assert.Equal(CompatibilityOperation.Acknowledged, await Upload(SignedPackage.Build(root, key, ["payload.json"])));
+        Assert.Equal(CompatibilityOperation.Acknowledged, await Upload(SignedPackage.Build(root, key, Payload)));
         Assert.Equal("content of payload.json", File.ReadAllText(Directory.GetFiles(Path.Combine(root, "staging"), "payload.json", SearchOption.AllDirectories).Single()));
 
         using var stranger = RSA.Create(2048);
-        Assert.Equal(CompatibilityOperation.Error, await Upload(SignedPackage.Build(root, stranger, ["payload.json"])));
-        var wrongHash = SignedPackage.Build(root, key, ["payload.json"]);
+        Assert.Equal(CompatibilityOperation.Error, await Upload(SignedPackage.Build(root, stranger, Payload)));
+        var wrongHash = SignedPackage.Build(root, key, Payload);
         Assert.Equal(CompatibilityOperation.Error, await Upload(wrongHash with { Begin = wrongHash.Begin with { Sha256 = new byte[32] } }));
-        Assert.Equal(CompatibilityOperation.Error, await Upload(SignedPackage.Build(root, key, ["payload.json"], extra: "other.dll")));
+        Assert.Equal(CompatibilityOperation.Error, await Upload(SignedPackage.Build(root, key, Payload, extra: "other.dll")));
 
-        var cancelled = SignedPackage.Build(root, key, ["payload.json"]);
+        var cancelled = SignedPackage.Build(root, key, Payload);
         await Send(dispatcher, CompatibilityOperation.BeginSignedUpdate, MachineUpdatePayloadCodec.EncodeBegin(cancelled.Begin));
         var bo = new CompatibilityCaller(5151, 1, "S-1-5-21-1-2-3-1002");
         Assert.Equal(CompatibilityOperation.Error, (await Send(dispatcher, CompatibilityOperation.CancelSignedUpdate, MachineUpdatePayloadCodec.EncodeIdentity(cancelled.Begin.TransactionId), bo)).Operation);
