@@ -78,8 +78,7 @@ internal sealed class MachineCompatibilityInstaller(
             {
                 throw new InvalidDataException("The compatibility payload is incomplete: " + name);
             }
-            if (!allowUnsignedDeveloperComponents && name.StartsWith("QuavoLio.", StringComparison.Ordinal) &&
-                Path.GetExtension(name) is ".dll" or ".exe" && !trust.IsTrustedPublisher(file.FullName))
+            if (!allowUnsignedDeveloperComponents && CompatibilityPathPolicy.IsProductCode(name) && !trust.IsTrustedPublisher(file.FullName))
             {
                 throw new InvalidDataException("The compatibility payload publisher is not trusted: " + name);
             }

@@ -15,6 +15,12 @@ public static class CompatibilityPathPolicy
     /// <summary>The host of the active updater slot.</summary>
     public static string ExpectedHostPath => new ProtectedUpdateTransactionStore().ReadActiveHostPath();
 
+    /// <summary>The product's own code, which its publisher signs; the runtime files beside it are not.</summary>
+    public static bool IsProductCode(string path) =>
+        Path.GetFileName(path).StartsWith("QuavoLio.", StringComparison.Ordinal) &&
+        (Path.GetExtension(path).Equals(".dll", StringComparison.OrdinalIgnoreCase) ||
+         Path.GetExtension(path).Equals(".exe", StringComparison.OrdinalIgnoreCase));
+
     public static bool IsProtectedHost(string path)
     {
         if (string.IsNullOrWhiteSpace(path)) return false;

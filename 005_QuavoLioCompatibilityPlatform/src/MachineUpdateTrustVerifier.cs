@@ -57,7 +57,7 @@ public sealed class MachineUpdateTrustVerifier : IMachineUpdateTrustVerifier
     public bool IsTrustedCode(string path) =>
         File.Exists(path) &&
         (!configuration.AllowsStandaloneCodeTrust ||
-         !Path.GetFileName(path).StartsWith("QuavoLio.", StringComparison.Ordinal) ||
+         !CompatibilityPathPolicy.IsProductCode(path) ||
          CompatibilityAuthenticodeVerifier.IsTrustedPublisher(path));
 
     /// <summary>A host in a protected slot, signed by the publisher where code is trusted standalone.</summary>

@@ -85,7 +85,15 @@ static async Task<int> AccountAsync(LookupApiOptions options, string verb, strin
                 await session.GetAccessTokenAsync(forceRefresh: true, none);
                 Console.WriteLine($"Refreshed: refresh token rotated ({spent != credentials.RefreshToken})");
                 await session.LogoutAsync(none);
-                Console.WriteLine($"Signed out; the spent refresh token is refused: {await RefusalAsync(() => new AuthApiClient(http, options).RefreshAsync(spent, none))}");
+                try
+                {
+                    await new AuthApiClient(http, options).RefreshAsync(spent, none);
+                    Console.WriteLine("Signed out; the spent refresh token was accepted");
+                }
+                catch (AuthException exception)
+                {
+                    Console.WriteLine($"Signed out; the spent refresh token is refused: {Describe(exception)}");
+                }
                 return 0;
             case ("membership", _):
                 var status = await new MembershipStatusApiClient(http, session, options).FetchStatusAsync(none);
@@ -112,30 +120,22 @@ static async Task<int> AccountAsync(LookupApiOptions options, string verb, strin
     }
     catch (Exception exception) when (exception is AuthException or LookupException or PronunciationException or MembershipStatusApiException or ArgumentException)
     {
-        Console.WriteLine($"Refused: {await RefusalAsync(() => Task.FromException(exception))}");
+        Console.WriteLine($"Refused: {Describe(exception)}");
         return 1;
     }
 }
 
-static async Task<string> RefusalAsync(Func<Task> call)
+static string Describe(Exception exception)
 {
-    try
+    var kind = exception switch
     {
-        await call();
-        return "accepted";
-    }
-    catch (Exception exception)
-    {
-        var kind = exception switch
-        {
-            AuthException auth => auth.Kind.ToString(),
-            LookupException lookup => lookup.Kind.ToString(),
-            PronunciationException pronunciation => pronunciation.Failure.Kind.ToString(),
-            MembershipStatusApiException membership => membership.Kind.ToString(),
-            _ => exception.GetType().Name
-        };
-        return $"{kind}: {exception.Message}";
-    }
+        AuthException auth => auth.Kind.ToString(),
+        LookupException lookup => lookup.Kind.ToString(),
+        PronunciationException pronunciation => pronunciation.Failure.Kind.ToString(),
+        MembershipStatusApiException membership => membership.Kind.ToString(),
+        _ => exception.GetType().Name
+    };
+    return $"{kind}: {exception.Message}";
 }
 
 /// <summary>The shell's signed-in session hands out a token; the example has a fixed one.</summary>

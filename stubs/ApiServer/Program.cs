@@ -66,15 +66,11 @@ app.MapPost("/v1/auth/register", (AuthBody body) =>
     var email = body.Email?.Trim() ?? string.Empty;
     lock (gate)
     {
-        if (!TakeCode(email, "register", body.Code))
+        if (RefuseCodeOrPassword(email, "register", body) is { } refusal)
         {
-            return Refuse(400, "invalid_code", "The e-mail code is wrong or has expired.");
+            return refusal;
         }
-        if (body.Password is not { Length: >= 8 and <= 128 })
-        {
-            return Refuse(400, "weak_password", "The password must have 8 to 128 characters.");
-        }
-        var account = new Account($"u{RandomNumberGenerator.GetHexString(12, lowercase: true)}", email, body.Password, DateTimeOffset.UtcNow);
+        var account = new Account($"u{RandomNumberGenerator.GetHexString(12, lowercase: true)}", email, body.Password!, DateTimeOffset.UtcNow);
         accounts[email] = account;
         return Issue(account);
     }
@@ -106,15 +102,11 @@ app.MapPost("/v1/auth/password-reset", (AuthBody body) =>
     lock (gate)
     {
         var email = body.Email?.Trim() ?? string.Empty;
-        if (!TakeCode(email, "reset", body.Code))
+        if (RefuseCodeOrPassword(email, "reset", body) is { } refusal)
         {
-            return Refuse(400, "invalid_code", "The e-mail code is wrong or has expired.");
+            return refusal;
         }
-        if (body.Password is not { Length: >= 8 and <= 128 })
-        {
-            return Refuse(400, "weak_password", "The password must have 8 to 128 characters.");
-        }
-        accounts[email].Password = body.Password;
+        accounts[email].Password = body.Password!;
         return Results.NoContent();
     }
 });
@@ -263,8 +255,13 @@ void CountTranslation(HttpContext context)
     }
 }
 
-bool TakeCode(string email, string purpose, string? code) =>
-    codes.Remove((email.ToLowerInvariant(), purpose), out var sent) && sent.Code == code?.Trim() && sent.Expires > DateTimeOffset.UtcNow;
+// The e-mail code is spent by any attempt; the password must have 8 to 128 characters.
+IResult? RefuseCodeOrPassword(string email, string purpose, AuthBody body) =>
+    !(codes.Remove((email.ToLowerInvariant(), purpose), out var sent) && sent.Code == body.Code?.Trim() && sent.Expires > DateTimeOffset.UtcNow)
+        ? Refuse(400, "invalid_code", "The e-mail code is wrong or has expired.")
+        : body.Password is not { Length: >= 8 and <= 128 }
+            ? Refuse(400, "weak_password", "The password must have 8 to 128 characters.")
+            : null;
 
 IResult Issue(Account account)
 {

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using QuavoLio.Core.Lookup;
 using QuavoLio.Core.Networking;
 
 namespace QuavoLio.Core.Auth;
@@ -118,14 +119,15 @@ public sealed class AuthApiClient : IInvitationAuthApiClient
         }
         using (response)
         {
-            var detail = await ReadDetailAsync(response, cancellationToken).ConfigureAwait(false);
+            LookupFailureParser.TryParseFailure(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false), "auth_refused",
+                $"The account service refused the request (HTTP {(int)response.StatusCode}).", out var failure);
             var kind = response.StatusCode switch
             {
                 HttpStatusCode.ServiceUnavailable or HttpStatusCode.TooManyRequests => AuthFailureKind.ServiceUnavailable,
                 >= HttpStatusCode.InternalServerError => AuthFailureKind.ServerError,
                 _ => refusal
             };
-            throw new AuthException(kind, detail ?? $"The account service refused the request (HTTP {(int)response.StatusCode}).");
+            throw new AuthException(kind, failure.Message);
         }
     }
 
@@ -140,28 +142,6 @@ public sealed class AuthApiClient : IInvitationAuthApiClient
         {
             throw InvalidResponse(exception);
         }
-    }
-
-    /// <summary>The <c>detail</c> or <c>message</c> of an error body, when it has one.</summary>
-    private static async Task<string?> ReadDetailAsync(HttpResponseMessage response, CancellationToken cancellationToken)
-    {
-        try
-        {
-            using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
-            foreach (var name in new[] { "detail", "message" })
-            {
-                if (document.RootElement.ValueKind == JsonValueKind.Object &&
-                    document.RootElement.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String)
-                {
-                    return value.GetString();
-                }
-            }
-        }
-        catch (JsonException)
-        {
-            // Keep the generic message.
-        }
-        return null;
     }
 
     private static AuthException InvalidResponse(Exception? exception) =>

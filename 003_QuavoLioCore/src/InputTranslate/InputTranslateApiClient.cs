@@ -108,7 +108,8 @@ public sealed class InputTranslateApiClient : IInputTranslateApiClient
                         authorization, cancellationToken)
                         .ConfigureAwait(false);
                     authorization.Check(cancellationToken);
-                    var failure = ParseHttpFailure(response.StatusCode, body);
+                    var failure = LookupFailureParser.ParseHttpFailure(
+                        response.StatusCode, body, "input_translation_http", "Input translation request failed.");
                     if (failure.Kind == LookupFailureKind.Unauthorized)
                     {
                         health.Failed(operation,
@@ -413,29 +414,6 @@ public sealed class InputTranslateApiClient : IInputTranslateApiClient
             buffer.Write(block, 0, read);
         }
         return Encoding.UTF8.GetString(buffer.GetBuffer(), 0, (int)buffer.Length);
-    }
-
-    private static LookupException ParseHttpFailure(HttpStatusCode status, string body)
-    {
-        LookupFailureParser.TryParseFailure(
-            body, "input_translation_http", "Input translation request failed.", out var failure);
-        var rateLimited = status == HttpStatusCode.TooManyRequests && failure.Code == "translation_quota_exhausted";
-        var kind = rateLimited
-            ? LookupFailureKind.TranslationQuotaExhausted
-            : status switch
-            {
-                HttpStatusCode.Unauthorized => LookupFailureKind.Unauthorized,
-                HttpStatusCode.TooManyRequests => LookupFailureKind.RateLimited,
-                _ when (int)status >= 500 => LookupFailureKind.Server,
-                _ => LookupFailureKind.Protocol
-            };
-        var normalized = failure with
-        {
-            Kind = kind,
-            Retryable = kind is LookupFailureKind.RateLimited or LookupFailureKind.Server,
-            Quota = rateLimited ? failure.Quota : null
-        };
-        return new LookupException(kind, normalized.Message, status, failure: normalized);
     }
 
     private static LookupException TimeoutFailure(string phase, Exception error) =>

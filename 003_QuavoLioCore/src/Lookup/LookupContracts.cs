@@ -140,6 +140,32 @@ public static class LookupFailureParser
         }
     }
 
+    /// <summary>
+    /// A translation stream's refused request: the body's failure, with its kind and retry taken from
+    /// the status; a 429 that exhausted the translation quota keeps its quota.
+    /// </summary>
+    public static LookupException ParseHttpFailure(HttpStatusCode status, string body, string fallbackCode, string fallbackMessage)
+    {
+        TryParseFailure(body, fallbackCode, fallbackMessage, out var failure);
+        var rateLimited = status == HttpStatusCode.TooManyRequests && failure.Code == "translation_quota_exhausted";
+        var kind = rateLimited
+            ? LookupFailureKind.TranslationQuotaExhausted
+            : status switch
+            {
+                HttpStatusCode.Unauthorized => LookupFailureKind.Unauthorized,
+                HttpStatusCode.TooManyRequests => LookupFailureKind.RateLimited,
+                _ when (int)status >= 500 => LookupFailureKind.Server,
+                _ => LookupFailureKind.Protocol
+            };
+        var normalized = failure with
+        {
+            Kind = kind,
+            Retryable = kind is LookupFailureKind.RateLimited or LookupFailureKind.Server,
+            Quota = rateLimited ? failure.Quota : null
+        };
+        return new LookupException(kind, normalized.Message, status, failure: normalized);
+    }
+
     /// <summary>Parses an SSE error event; throws JsonException when it is not an error object.</summary>
     public static LookupFailure ParseStreamFailure(string data) => Parse(data, null, null);
 

@@ -140,7 +140,7 @@ public sealed class SelectTranslateApiClient : ISelectTranslateApiClient
                     continue;
                 }
                 var error = await RunPhaseAsync(response.Content.ReadAsStringAsync(cancellationToken), timeouts.Response, "response", cancellationToken).ConfigureAwait(false);
-                throw HttpFailure(response.StatusCode, error);
+                throw LookupFailureParser.ParseHttpFailure(response.StatusCode, error, "select_translation_http", "Select translation request failed.");
             }
         }
     }
@@ -159,26 +159,6 @@ public sealed class SelectTranslateApiClient : ISelectTranslateApiClient
         {
             throw Failure(LookupFailureKind.Network, "select_translation_network", "Select translation connection failed.", error);
         }
-    }
-
-    private static LookupException HttpFailure(HttpStatusCode status, string body)
-    {
-        LookupFailureParser.TryParseFailure(body, "select_translation_http", "Select translation request failed.", out var failure);
-        var kind = status switch
-        {
-            HttpStatusCode.Unauthorized => LookupFailureKind.Unauthorized,
-            HttpStatusCode.TooManyRequests when failure.Code == "translation_quota_exhausted" => LookupFailureKind.TranslationQuotaExhausted,
-            HttpStatusCode.TooManyRequests => LookupFailureKind.RateLimited,
-            >= HttpStatusCode.InternalServerError => LookupFailureKind.Server,
-            _ => LookupFailureKind.Protocol
-        };
-        failure = failure with
-        {
-            Kind = kind,
-            Retryable = kind is LookupFailureKind.RateLimited or LookupFailureKind.Server,
-            Quota = kind == LookupFailureKind.TranslationQuotaExhausted ? failure.Quota : null
-        };
-        return new LookupException(kind, failure.Message, status, failure: failure);
     }
 
     private static LookupException Failure(LookupFailureKind kind, string code, string message, Exception? error = null) =>
