@@ -137,6 +137,14 @@ internal static class SharedRuntimeInstaller
                 Directory.CreateDirectory(parent);
             }
             File.Copy(sourcePath, destinationPath, overwrite: true);
+            // The source may have changed since it was hashed, so the copy itself is checked.
+            if (!IsVerifiedFile(destinationPath, expected))
+            {
+                File.Delete(destinationPath);
+                throw new InvalidDataException(
+                    "The shared runtime source file failed verification: "
+                    + relativePath);
+            }
         }
 
         // The location is published only after every file is in place.

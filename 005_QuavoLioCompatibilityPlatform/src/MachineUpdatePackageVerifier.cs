@@ -56,6 +56,7 @@ public sealed class MachineUpdatePackageVerifier : IMachineUpdatePackageVerifier
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(packagePath);
         ArgumentException.ThrowIfNullOrWhiteSpace(extractionRoot);
+        var created = false;
         try
         {
             using var archive = ZipFile.OpenRead(packagePath);
@@ -82,6 +83,7 @@ public sealed class MachineUpdatePackageVerifier : IMachineUpdatePackageVerifier
             }
 
             Directory.CreateDirectory(extractionRoot);
+            created = true;
             foreach (var file in manifest.Files)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -98,9 +100,9 @@ public sealed class MachineUpdatePackageVerifier : IMachineUpdatePackageVerifier
                 }
             }
         }
-        catch (MachineUpdateException)
+        catch (Exception exception) when (exception is MachineUpdateException or OperationCanceledException)
         {
-            DeleteExtraction(extractionRoot);
+            if (created) DeleteExtraction(extractionRoot);
             throw;
         }
         catch (Exception exception) when (
@@ -108,7 +110,7 @@ public sealed class MachineUpdatePackageVerifier : IMachineUpdatePackageVerifier
             UnauthorizedAccessException or NotSupportedException or
             System.Security.Cryptography.CryptographicException)
         {
-            DeleteExtraction(extractionRoot);
+            if (created) DeleteExtraction(extractionRoot);
             throw new MachineUpdateException("The machine update package is invalid.", exception);
         }
     }

@@ -185,9 +185,10 @@ public static class WindowsTokenInspector
             return false;
         try
         {
-            var pointerSize = nint.Size == 8 ? 8 : 4;
-            var sessionIdOffset = pointerSize;
-            var lockStateOffset = pointerSize + 8;
+            // The level-1 union follows the level at offset 8 in 32-bit and 64-bit processes
+            // alike, since it holds 8-byte members.
+            const int sessionIdOffset = 8;
+            const int lockStateOffset = sessionIdOffset + 8;
             return bytes >= lockStateOffset + 4 &&
                    Marshal.ReadInt32(data, 0) == sessionInfo &&
                    Marshal.ReadInt32(data, sessionIdOffset) == sessionId &&

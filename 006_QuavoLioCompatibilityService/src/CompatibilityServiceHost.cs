@@ -39,12 +39,12 @@ internal sealed class CompatibilityServiceHost : ServiceBase
         // Cancel first so the server loop sees shutdown before the dispatcher and lifecycle it
         // uses are disposed.
         stopping.Cancel();
-        dispatcher.Dispose();
-        lifecycle.Dispose();
         // Waits at most three seconds; a cancelled or faulted server task surfaces as
         // AggregateException and is ignored.
         try { serverTask?.Wait(TimeSpan.FromSeconds(3)); }
         catch (AggregateException) { }
+        dispatcher.Dispose();
+        lifecycle.Dispose();
     }
 
     protected override void OnShutdown()
@@ -67,6 +67,7 @@ internal sealed class CompatibilityServiceHost : ServiceBase
                 break;
             case SessionChangeReason.ConsoleConnect:
             case SessionChangeReason.RemoteConnect:
+            case SessionChangeReason.SessionUnlock:
                 lifecycle.Resume(changeDescription.SessionId);
                 break;
         }

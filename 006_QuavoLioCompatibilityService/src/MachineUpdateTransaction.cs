@@ -134,10 +134,10 @@ internal sealed class MachineUpdateTransaction : IMachineUpdateTransaction, IDis
         {
             await verifier.VerifyAndExtractAsync(transaction.Location.PackagePath, transaction.Location.ExtractionPath,
                 transaction.Begin, getCurrentVersion(), cancellationToken).ConfigureAwait(false);
-            commitScheduler?.Schedule(transaction.Begin, transaction.Location);
             lock (gate)
             {
                 if (!ReferenceEquals(active, transaction)) return false;
+                commitScheduler?.Schedule(transaction.Begin, transaction.Location);
                 CommittedDirectory = transaction.Location.DirectoryPath;
                 active = null;
                 return true;

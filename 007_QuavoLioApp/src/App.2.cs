@@ -54,8 +54,9 @@ public partial class App : Application
                     break;
             }
         }
-        catch (Exception)
+        catch (Exception exception)
         {
+            System.Diagnostics.Trace.WriteLine($"Tray command {command} failed: {exception}");
         }
     }
 
@@ -65,7 +66,14 @@ public partial class App : Application
         {
             if (safeModeShutdown is not null)
             {
-                await safeModeShutdown.FlushSettingsAsync(CancellationToken.None);
+                try
+                {
+                    await safeModeShutdown.FlushSettingsAsync(CancellationToken.None);
+                }
+                catch (Exception exception)
+                {
+                    System.Diagnostics.Trace.WriteLine($"Safe mode settings flush failed: {exception}");
+                }
                 // The diagnostics flush is capped at two seconds.
                 await safeModeShutdown.FlushDiagnosticsAsync(TimeSpan.FromSeconds(2), CancellationToken.None);
                 await safeModeShutdown.DisposeWorkersAsync(CancellationToken.None);

@@ -511,9 +511,7 @@ public partial class App : Application
                 var display = new DiagnosticDisplayConfiguration(
                     DiagnosticDisplaySnapshot.Capture(),
                     offset,
-                    timeZone.IsDaylightSavingTime(DateTime.Now, ambiguous
-                        ? new System.Globalization.DaylightTime(DateTime.MinValue, DateTime.MinValue, TimeSpan.Zero)
-                        : null),
+                    timeZone.IsDaylightSavingTime(DateTimeOffset.Now),
                     ambiguous);
                 var health = healthReducer.Current;
                 var subsystems = Enum.GetValues<CoreFeature>()
@@ -559,6 +557,9 @@ public partial class App : Application
         lifecycleMonitor = new WindowsLifecycleMonitor(mainWindow.DispatcherQueue);
         healthReducer = new ClientHealthReducer();
         singleInstance ??= new SingleInstanceService();
+        // OnLaunched has already subscribed the primary instance's service; subscribing once more
+        // would handle each forwarded launch twice.
+        singleInstance.ExplicitLaunchRequested -= OnExplicitLaunchRequested;
         singleInstance.ExplicitLaunchRequested += OnExplicitLaunchRequested;
         shell = new ShellViewModel(
             connected: false,
@@ -685,7 +686,7 @@ public partial class App : Application
         // A restored network triggers a session recovery with diagnostics.
         networkRecoveryCoordinator.RecoveryRequested += () =>
             _ = RecoverSessionFromNetworkAsync(diagnostic: true);
-        PollingRetryService reviewRetry = null!;
+        PollingRetryService reviewRetry = new();
         reviewReminder = new ReviewReminderController(
             ApiShapingDueApi,
             new FileReviewReminderStateStore(),
@@ -704,7 +705,7 @@ public partial class App : Application
                     ex),
             forceClaimDelayAfterScheduledAttempt: Math.Max(
                 15000,
-                reviewRetry.FailedAttemptDelay(1).Milliseconds + 5000));
+                (int)reviewRetry.FailedAttemptDelay(1).TotalMilliseconds + 5000));
         reviewReminderTimer = uiDispatcher.CreateTimer();
         reviewReminderTimer.Interval = TimeSpan.FromSeconds(15);
         reviewReminderTimer.Tick += (_, _) => _ = PollReviewReminderAsync(force: false);
@@ -828,13 +829,12 @@ public partial class App : Application
         diagnosticLog = localDiagnosticLog;
         await AssembleCrashPackagesAsync(crashPackageStore);
         var normalDiagnosticSink = CreateNormalDiagnosticSink(
-            diagnosticSink,
+            eventSource,
             localDiagnosticLog,
-            diagnosticsUploader,
-            diagnosticSink);
+            diagnosticsUploader);
         diagnosticsUploader.RecordLifecycle(
             DiagnosticsLifecycleCategory.ClientStarted,
-            mainWindow.Activated is not null,
+            mainWindow.Visible,
             elapsedTicks: null,
             TimeSpan.Zero);
         // Startup milestones are attached again so later milestones also reach the upload path.

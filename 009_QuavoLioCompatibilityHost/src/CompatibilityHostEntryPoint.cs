@@ -1,5 +1,5 @@
 /*
- * Decodes a fixed 74-byte command from native memory and runs the matching component. Run returns
+ * Decodes a fixed 72-byte command from native memory and runs the matching component. Run returns
  * 2 when TryDecode rejects the buffer. Otherwise Execute builds the chosen component's argument
  * array, and the dispatcher returns that component's exit code.
  */
@@ -19,9 +19,9 @@ public static class CompatibilityHostEntryPoint
 {
     /// <summary>
     /// Layout: mode int at offset 0, session int at offset 4, then 32 UTF-16 chars (64 bytes) at
-    /// offset 8, so 4 + 4 + 64 = 74.
+    /// offset 8, so 4 + 4 + 64 = 72.
     /// </summary>
-    internal const int CommandSizeBytes = 74;
+    internal const int CommandSizeBytes = 72;
     private const int NonceLength = 32;
 
     [UnmanagedCallersOnly]

@@ -1,5 +1,5 @@
 // Does the native launcher's part (QuavoLio.Compatibility.Host.exe, not in this repository): turns
-// its command line into the 74-byte host command and calls CompatibilityHostEntryPoint.Run through
+// its command line into the 72-byte host command and calls CompatibilityHostEntryPoint.Run through
 // an unmanaged function pointer, exiting with its result.
 // Usage: --install | --uninstall | --service | --agent --nonce <32 lowercase hex> --session <id>
 using System.Buffers.Binary;
@@ -21,7 +21,7 @@ if (mode == 0)
 }
 
 // Mode at offset 0, session at 4, then the nonce as 32 UTF-16 characters, NUL-padded.
-var command = new byte[74];
+var command = new byte[72];
 BinaryPrimitives.WriteInt32LittleEndian(command, mode);
 BinaryPrimitives.WriteInt32LittleEndian(command.AsSpan(4), session);
 MemoryMarshal.AsBytes(nonce.AsSpan()).CopyTo(command.AsSpan(8));

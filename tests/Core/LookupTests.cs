@@ -47,6 +47,7 @@ public class LookupTests
         Assert.Equal("http://127.0.0.1:5099/v1/lookup/stream", request.RequestUri!.ToString());
         Assert.Equal("a1", request.Headers.Authorization!.Parameter);
         Assert.IsType<MultipartFormDataContent>(request.Content);
+        Assert.Contains("Content-Type: image/png", handler.Bodies[0]);
         Assert.Equal(
             [LookupPresentationStatus.Loading, LookupPresentationStatus.Streaming, LookupPresentationStatus.Streaming, LookupPresentationStatus.Streaming, LookupPresentationStatus.Success],
             platform.Shown.Select(state => state.Status));

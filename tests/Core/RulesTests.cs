@@ -64,6 +64,9 @@ public class RulesTests
         history.ClassifyOpenAttempts();
         Assert.Equal(QuavoLio.Core.Lifecycle.StartupMode.Safe, history.SelectMode(now, QuavoLio.Core.Lifecycle.StartupMode.Normal));
         Assert.Equal(QuavoLio.Core.Lifecycle.StartupMode.Normal, history.SelectMode(now.AddMinutes(10), QuavoLio.Core.Lifecycle.StartupMode.Normal));
+        // A Safe launch that exited cleanly no longer holds later launches in Safe mode.
+        var safeExited = new StartupHealthHistory([Crashed(1, QuavoLio.Core.Lifecycle.StartupMode.Safe) with { CleanExitUtc = now }]);
+        Assert.Equal(QuavoLio.Core.Lifecycle.StartupMode.Normal, safeExited.SelectMode(now, QuavoLio.Core.Lifecycle.StartupMode.Normal));
 
         Assert.True(ShortcutPolicy.IsValid(ShortcutBinding.ValidatedSelectDefault));
         Assert.Equal(ShortcutBinding.ValidatedDefault, ShortcutPolicy.Normalize(new ShortcutBinding(ShortcutKind.ModifierTap, 0x1D, ShortcutPolicy.Alt, "x"), ShortcutBinding.ValidatedDefault));

@@ -111,6 +111,10 @@ public class ServicesTests
         var limited = new RouteHandler((_, _) => new HttpResponseMessage(HttpStatusCode.TooManyRequests));
         var error = await Assert.ThrowsAsync<ReferralApiException>(() => new ReferralApiClient(new HttpClient(limited), new FixedToken(), Options).FetchCodeAsync(CancellationToken.None));
         Assert.Equal(ReferralFailureKind.RateLimited, error.Kind);
+
+        var refused = new RouteHandler((_, _) => throw new HttpRequestException("Connection refused."));
+        error = await Assert.ThrowsAsync<ReferralApiException>(() => new ReferralApiClient(new HttpClient(refused), new FixedToken(), Options).FetchCodeAsync(CancellationToken.None));
+        Assert.Equal(ReferralFailureKind.Network, error.Kind);
     }
 
     [Fact]

@@ -16,7 +16,7 @@ public class HostTests : IDisposable
 
     public void Dispose() => Directory.Delete(root, recursive: true);
 
-    private static bool Decode(int mode, int session, string nonce, out CompatibilityHostCommand command, int size = 74)
+    private static bool Decode(int mode, int session, string nonce, out CompatibilityHostCommand command, int size = 72)
     {
         var buffer = Marshal.AllocHGlobal(74);
         try
@@ -42,6 +42,7 @@ public class HostTests : IDisposable
         foreach (var mode in new[] { 1, 2, 4 }) Assert.True(Decode(mode, 0, "", out _));
 
         Assert.False(Decode(3, 7, Nonce, out _, size: 73));
+        Assert.False(Decode(3, 7, Nonce, out _, size: 74));
         Assert.False(Decode(5, 7, Nonce, out _));
         Assert.False(Decode(0, 0, "", out _));
         Assert.False(Decode(3, 7, Nonce.ToUpperInvariant(), out _));

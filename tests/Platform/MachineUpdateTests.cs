@@ -44,6 +44,11 @@ public class MachineUpdateTests : IDisposable
             Package((name, bytes) => name == "payload/QuavoLio.Compatibility.Service.dll" ? bytes.Select(b => (byte)(b ^ 1)).ToArray() : bytes), Trust(key), Path.Combine(root, "b")));
         await Assert.ThrowsAsync<MachineUpdateException>(() => VerifyAsync(Package(extra: "other.dll"), Trust(key), Path.Combine(root, "c")));
         Assert.False(Directory.Exists(Path.Combine(root, "b")));
+        // An extraction folder that is already there is refused and left as it was.
+        Directory.CreateDirectory(Path.Combine(root, "e"));
+        File.WriteAllText(Path.Combine(root, "e", "kept.txt"), "kept");
+        await Assert.ThrowsAsync<MachineUpdateException>(() => VerifyAsync(Package(), Trust(key), Path.Combine(root, "e")));
+        Assert.True(File.Exists(Path.Combine(root, "e", "kept.txt")));
         var older = Package();
         await Assert.ThrowsAsync<MachineUpdateException>(() => new MachineUpdatePackageVerifier(Allowlist, Trust(key))
             .VerifyAndExtractAsync(older.Path, Path.Combine(root, "d"), older.Begin, new MachineVersion(1, 2, 0, 0), CancellationToken.None));

@@ -155,6 +155,17 @@ public class ServiceTests : IDisposable
         Assert.Equal(CompatibilityOperation.Error, (await Send(dispatcher, CompatibilityOperation.CancelSignedUpdate, MachineUpdatePayloadCodec.EncodeIdentity(cancelled.Begin.TransactionId), bo)).Operation);
         Assert.Equal(CompatibilityOperation.Acknowledged, (await Send(dispatcher, CompatibilityOperation.CancelSignedUpdate, MachineUpdatePayloadCodec.EncodeIdentity(cancelled.Begin.TransactionId))).Operation);
         Assert.Single(Directory.GetDirectories(Path.Combine(root, "staging")));
+
+        // A transaction disposed while its package is verified reports failure and schedules no commit.
+        var scheduler = new SchedulerFake();
+        MachineUpdateTransaction? updates = null;
+        updates = new MachineUpdateTransaction(new MachineUpdateStagingStore(Path.Combine(root, "disposed")),
+            new VerifierFake(() => updates!.Dispose()), () => new MachineVersion(1, 1, 0, 0), commitScheduler: scheduler);
+        var package = SignedPackage.Build(root, key, Payload);
+        Assert.True(updates.Begin(Caller, package.Begin));
+        Assert.True(updates.Append(Caller, new MachineUpdateAppend(package.Begin.TransactionId, 0, File.ReadAllBytes(package.Path))));
+        Assert.False(await updates.CommitAsync(Caller, package.Begin.TransactionId, CancellationToken.None));
+        Assert.False(scheduler.HasPendingCommit);
     }
 
     [Fact]
@@ -189,5 +200,22 @@ public class ServiceTests : IDisposable
         Assert.Equal(2, launches.Count);
         agentRunning = true;
         Assert.Equal(launches[1], lifecycle.GetDescriptor(Caller)!.EndpointNonce.ToString("N"));
+    }
+
+    private sealed class VerifierFake(Action duringVerification) : IMachineUpdatePackageVerifier
+    {
+        public Task VerifyAndExtractAsync(string packagePath, string extractionRoot, MachineUpdateBegin begin,
+            MachineVersion currentVersion, CancellationToken cancellationToken)
+        {
+            duringVerification();
+            return Task.CompletedTask;
+        }
+    }
+
+    private sealed class SchedulerFake : IMachineUpdateCommitScheduler
+    {
+        public bool HasPendingCommit { get; private set; }
+
+        public void Schedule(MachineUpdateBegin begin, MachineUpdateStagingLocation location) => HasPendingCommit = true;
     }
 }

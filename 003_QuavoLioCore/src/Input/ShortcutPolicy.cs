@@ -74,7 +74,7 @@ public static class ShortcutPolicy
                 or 0xE05B
                 or 0xE05C => ValidationError.ReservedModifier,
 
-            _ => ValidationError.ReservedModifier
+            _ => ValidationError.Unrecognized
         };
     }
 

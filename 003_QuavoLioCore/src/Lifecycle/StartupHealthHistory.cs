@@ -40,7 +40,7 @@ public sealed class StartupHealthHistory
             return StartupMode.Safe;
         }
         if (attempts.Any(attempt =>
-            attempt.Mode == StartupMode.Safe && attempt.HealthyUtc is null))
+            attempt.Mode == StartupMode.Safe && attempt.CleanExitUtc is null))
         {
             return StartupMode.Safe;
         }

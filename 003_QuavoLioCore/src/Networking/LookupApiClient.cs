@@ -245,8 +245,8 @@ namespace QuavoLio.Core.Networking
             };
             var content = new MultipartFormDataContent();
             var image = new ReadOnlyMemoryContent(request.Capture.PngBytes);
-            image.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
-            content.Add(image, "image", "capture.jpeg");
+            image.Headers.ContentType = new MediaTypeHeaderValue("image/png");
+            content.Add(image, "image", "capture.png");
             content.Add(new StringContent(request.Capture.HotspotX.ToString(CultureInfo.InvariantCulture)), "hotspotX");
             content.Add(new StringContent(request.Capture.HotspotY.ToString(CultureInfo.InvariantCulture)), "hotspotY");
             content.Add(new StringContent(request.Context.SourceLanguage), "sourceLang");

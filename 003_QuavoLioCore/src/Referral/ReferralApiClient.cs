@@ -140,7 +140,7 @@ public sealed class ReferralApiClient : IReferralService
         }
         catch (HttpRequestException exception)
         {
-            throw new ReferralApiException(ReferralFailureKind.Timeout, "Referral code request failed.", retryAfterSeconds: 60, inner: exception);
+            throw new ReferralApiException(ReferralFailureKind.Network, "Referral code request failed.", retryAfterSeconds: 60, inner: exception);
         }
     }
 
@@ -160,12 +160,12 @@ public sealed class ReferralApiClient : IReferralService
     private static async Task ThrowFailureAsync(HttpResponseMessage response, CancellationToken cancellationToken)
     {
         HttpContent content = response.Content;
-        var body = await ReadBoundedAsync(content, cancellationToken);
         var message = "Referral code request failed.";
         string? code = null;
         var retryAfterSeconds = 60;
         try
         {
+            var body = await ReadBoundedAsync(content, cancellationToken);
             using var document = JsonDocument.Parse(body);
             if (document.RootElement.ValueKind == JsonValueKind.Object)
             {
@@ -187,9 +187,9 @@ public sealed class ReferralApiClient : IReferralService
                 }
             }
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or ReferralApiException)
         {
-            // Keep the generic message.
+            // Keep the generic message; an oversized body is classified by its status alone.
         }
 
         var kind = code switch

@@ -31,7 +31,7 @@ public static class LocalizedCopy
         var dateTime = language == AppLanguage.SimplifiedChinese
             ? local.ToString("yyyy年M月d日 HH:mm:ss", AppLanguageRuntime.CultureFor(language))
             : local.ToString("MMMM d, yyyy h:mm:ss tt", AppLanguageRuntime.CultureFor(language));
-        return Format("settings.membership.localDate", dateTime);
+        return string.Format(AppLanguageRuntime.CultureFor(language), Text("settings.membership.localDate", language), dateTime);
     }
 
     public static string FormatMembershipDate(DateTimeOffset date, AppLanguage language, bool abbreviated = false)

@@ -31,7 +31,7 @@ internal sealed class AgentCaptureSource : IAgentCaptureSource
             if (provider is null || rotation is null || png.Length == 0 || png.Length > 20 * 1024 * 1024)
             {
                 System.Security.Cryptography.CryptographicOperations.ZeroMemory(png);
-                return new(null, rotation is null
+                return new(null, rotation is null || provider is null
                     ? Protocol.RuntimeFailureCategory.InvalidFrame
                     : Protocol.RuntimeFailureCategory.OutputTooLarge);
             }

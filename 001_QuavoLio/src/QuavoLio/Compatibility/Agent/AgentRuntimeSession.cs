@@ -166,7 +166,7 @@ internal sealed class AgentRuntimeSession : IDisposable
                 }
                 catch (Exception exception) when (exception is IOException or InvalidOperationException or CompatibilityProtocolException or OperationCanceledException)
                 {
-                    return;
+                    continue;
                 }
             }
         }
