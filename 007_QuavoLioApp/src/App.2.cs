@@ -75,7 +75,14 @@ public partial class App : Application
                     System.Diagnostics.Trace.WriteLine($"Safe mode settings flush failed: {exception}");
                 }
                 // The diagnostics flush is capped at two seconds.
-                await safeModeShutdown.FlushDiagnosticsAsync(TimeSpan.FromSeconds(2), CancellationToken.None);
+                try
+                {
+                    await safeModeShutdown.FlushDiagnosticsAsync(TimeSpan.FromSeconds(2), CancellationToken.None);
+                }
+                catch (Exception exception)
+                {
+                    System.Diagnostics.Trace.WriteLine($"Safe mode diagnostics flush failed: {exception}");
+                }
                 await safeModeShutdown.DisposeWorkersAsync(CancellationToken.None);
             }
         }
