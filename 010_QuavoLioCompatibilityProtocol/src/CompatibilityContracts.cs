@@ -154,10 +154,10 @@ public static class CompatibilityFrameCodec
     {
         ValidateFields(frame.Operation, frame.RequestId, frame.SessionId,
             frame.Payload.Length);
-        var bytes = new byte[20 + frame.Payload.Length];
+        var bytes = new byte[CompatibilityProtocol.HeaderSize + frame.Payload.Length];
         Magic.CopyTo(bytes);
         BinaryPrimitives.WriteUInt16LittleEndian(
-            bytes.AsSpan(4, sizeof(ushort)), 2);
+            bytes.AsSpan(4, sizeof(ushort)), CompatibilityProtocol.Version);
         BinaryPrimitives.WriteUInt16LittleEndian(
             bytes.AsSpan(6, sizeof(ushort)), (ushort)frame.Operation);
         BinaryPrimitives.WriteUInt32LittleEndian(
@@ -166,20 +166,20 @@ public static class CompatibilityFrameCodec
             bytes.AsSpan(12, sizeof(uint)), frame.RequestId);
         BinaryPrimitives.WriteInt32LittleEndian(
             bytes.AsSpan(16, sizeof(int)), frame.SessionId);
-        frame.Payload.CopyTo(bytes, 20);
+        frame.Payload.CopyTo(bytes, CompatibilityProtocol.HeaderSize);
         return bytes;
     }
 
     public static CompatibilityFrame Decode(ReadOnlySpan<byte> bytes)
     {
-        if (bytes.Length < 20)
+        if (bytes.Length < CompatibilityProtocol.HeaderSize)
         {
             throw new CompatibilityProtocolException(
                 "The compatibility frame is truncated.");
         }
 
-        var header = ParseHeader(bytes[..20]);
-        if (bytes.Length != 20 + header.PayloadLength)
+        var header = ParseHeader(bytes[..CompatibilityProtocol.HeaderSize]);
+        if (bytes.Length != CompatibilityProtocol.HeaderSize + header.PayloadLength)
         {
             throw new CompatibilityProtocolException(
                 "The compatibility frame length is invalid.");
@@ -187,14 +187,14 @@ public static class CompatibilityFrameCodec
 
         return new CompatibilityFrame(header.Operation, header.RequestId,
             header.SessionId,
-            bytes[20..].ToArray());
+            bytes[CompatibilityProtocol.HeaderSize..].ToArray());
     }
 
     public static async ValueTask<CompatibilityFrame> ReadAsync(
         Stream stream, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(stream);
-        var headerBytes = new byte[20];
+        var headerBytes = new byte[CompatibilityProtocol.HeaderSize];
         await ReadExactlyAsync(stream, headerBytes, cancellationToken)
             .ConfigureAwait(false);
         var header = ParseHeader(headerBytes);
@@ -213,7 +213,7 @@ public static class CompatibilityFrameCodec
                 "The compatibility frame magic is invalid.");
         }
 
-        if (BinaryPrimitives.ReadUInt16LittleEndian(header.Slice(4, 2)) != 2)
+        if (BinaryPrimitives.ReadUInt16LittleEndian(header.Slice(4, 2)) != CompatibilityProtocol.Version)
         {
             throw new CompatibilityProtocolException(
                 "The compatibility protocol version is unsupported.");
@@ -223,7 +223,7 @@ public static class CompatibilityFrameCodec
         var length = BinaryPrimitives.ReadUInt32LittleEndian(header.Slice(8, 4));
         var request = BinaryPrimitives.ReadUInt32LittleEndian(header.Slice(12, 4));
         var session = BinaryPrimitives.ReadInt32LittleEndian(header.Slice(16, 4));
-        if (length > 65516u)
+        if (length > CompatibilityProtocol.MaximumPayloadSize)
         {
             throw new CompatibilityProtocolException(
                 "The compatibility frame is too large.");
@@ -250,7 +250,7 @@ public static class CompatibilityFrameCodec
                 "The compatibility request identity is invalid.");
         }
 
-        if (payloadLength is < 0 or > 65516)
+        if (payloadLength is < 0 or > CompatibilityProtocol.MaximumPayloadSize)
         {
             throw new CompatibilityProtocolException(
                 "The compatibility payload length is invalid.");

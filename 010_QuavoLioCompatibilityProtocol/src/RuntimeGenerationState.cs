@@ -32,7 +32,7 @@ public sealed class RuntimeGenerationState
       if(frame.Generation != generation || frame.Sequence != nextSequence || sessionId is not 0 && frame.SessionId != sessionId || textBytes < 0) return false;
       if(Phase is RuntimeGenerationPhase.Idle or RuntimeGenerationPhase.Closed or RuntimeGenerationPhase.Cancelled) return false;
       if(textBytes > 0 && frame.Operation is not (RuntimeOperation.PronunciationRequested or RuntimeOperation.PronunciationState)) return false;
-      if(textBytes > 262144 - totalTextBytes) return false;
+      if(textBytes > RuntimeProtocol.MaximumGenerationTextBytes - totalTextBytes) return false;
       if(!TryTransition(frame.Operation, out var next)) return false;
       totalTextBytes += textBytes;
       sessionId = frame.SessionId;

@@ -46,7 +46,7 @@ public static class RuntimePayloadCodec
         ArgumentNullException.ThrowIfNull(delta.Delta);
         ValidateProtectedText(delta.Delta);
         var byteCount = StrictUtf8.GetByteCount(delta.Delta);
-        if (byteCount > 16384)
+        if (byteCount > RuntimeProtocol.MaximumTextFieldBytes)
         {
             throw new CompatibilityProtocolException("The runtime text field is too large.");
         }
@@ -67,7 +67,7 @@ public static class RuntimePayloadCodec
 
         var field = (RuntimeTextField)payload[0];
         var length = BinaryPrimitives.ReadUInt16LittleEndian(payload.Slice(1, 2));
-        if (!Enum.IsDefined(field) || length > 16384 || payload.Length != 3 + length)
+        if (!Enum.IsDefined(field) || length > RuntimeProtocol.MaximumTextFieldBytes || payload.Length != 3 + length)
         {
             throw new CompatibilityProtocolException("The runtime field delta is invalid.");
         }
@@ -147,7 +147,7 @@ public static class RuntimePayloadCodec
 
     public static RuntimeCaptureChunk DecodeCaptureChunk(ReadOnlySpan<byte> payload)
     {
-        if (payload.Length <= 4 || payload.Length > 65_496)
+        if (payload.Length <= 4 || payload.Length > RuntimeProtocol.MaximumPayloadSize)
         {
             throw new CompatibilityProtocolException("The runtime capture chunk is invalid.");
         }
@@ -470,7 +470,7 @@ public static class RuntimePayloadCodec
 
     private static void ValidateCaptureComplete(RuntimeCaptureComplete complete)
     {
-        if (complete.TotalLength <= 0 || complete.TotalLength > 20971520 ||
+        if (complete.TotalLength <= 0 || complete.TotalLength > RuntimeProtocol.MaximumCaptureBytes ||
             complete.Sha256.Length != 32)
         {
             throw new CompatibilityProtocolException("The runtime capture completion is invalid.");
@@ -499,8 +499,8 @@ public static class RuntimePayloadCodec
 
     private static void ValidateCaptureBegin(RuntimeCaptureBegin begin)
     {
-        if (begin.TotalLength <= 0 || begin.TotalLength > 20971520 ||
-            begin.Width <= 0 || begin.Width > 8192 || begin.Height <= 0 || begin.Height > 8192 ||
+        if (begin.TotalLength <= 0 || begin.TotalLength > RuntimeProtocol.MaximumCaptureBytes ||
+            begin.Width <= 0 || begin.Width > RuntimeProtocol.MaximumCaptureDimension || begin.Height <= 0 || begin.Height > RuntimeProtocol.MaximumCaptureDimension ||
             begin.HotspotX < 0 || begin.HotspotX >= begin.Width ||
             begin.HotspotY < 0 || begin.HotspotY >= begin.Height ||
             begin.Dpi == 0 || !Enum.IsDefined(begin.Provider) ||

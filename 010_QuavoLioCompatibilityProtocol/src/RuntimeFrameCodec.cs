@@ -9,8 +9,8 @@ public sealed record RuntimeCaptureComplete(int TotalLength, byte[] Sha256);
 
 public static class RuntimeFrameCodec
 {
-    private const ushort ProtocolVersion = 4;
-    private const int MaximumFramePayloadLength = 65496;
+    private const ushort ProtocolVersion = RuntimeProtocol.Version;
+    private const int MaximumFramePayloadLength = RuntimeProtocol.MaximumPayloadSize;
 
     private static ReadOnlySpan<byte> Magic => "HTRP"u8;
 
@@ -24,7 +24,7 @@ public static class RuntimeFrameCodec
             frame.Flags,
             frame.Generation,
             frame.Payload.Length);
-        var bytes = new byte[40 + frame.Payload.Length];
+        var bytes = new byte[RuntimeProtocol.HeaderSize + frame.Payload.Length];
         Magic.CopyTo(bytes);
         BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(4, 2), ProtocolVersion);
         BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(6, 2), (ushort)frame.Operation);
@@ -36,28 +36,28 @@ public static class RuntimeFrameCodec
         {
             throw new CompatibilityProtocolException("The runtime generation could not be encoded.");
         }
-        frame.Payload.CopyTo(bytes, 40);
+        frame.Payload.CopyTo(bytes, RuntimeProtocol.HeaderSize);
         return bytes;
     }
 
     public static RuntimeFrame Decode(ReadOnlySpan<byte> bytes)
     {
-        if (bytes.Length < 40)
+        if (bytes.Length < RuntimeProtocol.HeaderSize)
         {
             throw new CompatibilityProtocolException("The runtime frame is truncated.");
         }
-        var header = ParseHeader(bytes[..40]);
-        if (bytes.Length != 40 + header.PayloadLength)
+        var header = ParseHeader(bytes[..RuntimeProtocol.HeaderSize]);
+        if (bytes.Length != RuntimeProtocol.HeaderSize + header.PayloadLength)
         {
             throw new CompatibilityProtocolException("The runtime frame length is invalid.");
         }
-        return header.ToFrame(bytes[40..].ToArray());
+        return header.ToFrame(bytes[RuntimeProtocol.HeaderSize..].ToArray());
     }
 
     public static async ValueTask<RuntimeFrame> ReadAsync(Stream stream, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(stream);
-        var headerBytes = new byte[40];
+        var headerBytes = new byte[RuntimeProtocol.HeaderSize];
         await ReadExactlyAsync(stream, headerBytes, cancellationToken).ConfigureAwait(false);
         var header = ParseHeader(headerBytes);
         var payload = new byte[header.PayloadLength];
