@@ -6,8 +6,6 @@ namespace QuavoLio.Compatibility.Platform;
 
 public sealed class CompatibilityAgentProcess : IDisposable
 {
-    private const uint StillActive = 259;
-
     private IntPtr process;
 
     public CompatibilityAgentProcess(int processId, IntPtr processHandle)
@@ -25,7 +23,7 @@ public sealed class CompatibilityAgentProcess : IDisposable
             var handle = Volatile.Read(ref process);
             return handle != IntPtr.Zero
                 && CompatibilityNativeMethods.GetExitCodeProcess(handle, out var exitCode)
-                && exitCode == StillActive;
+                && exitCode == CompatibilityNativeConstants.StillActive;
         }
     }
 
@@ -104,7 +102,7 @@ public sealed class CompatibilityAgentLauncher
                 using (primaryToken)
                 {
                     var linkedSnapshot = WindowsTokenInspector.Read(primaryToken);
-                    if (linkedSnapshot.SessionId != sessionId || linkedSnapshot.IntegrityRid < 0x3000 || !linkedSnapshot.IsElevated)
+                    if (linkedSnapshot.SessionId != sessionId || linkedSnapshot.IntegrityRid < CompatibilityIntegrity.High || !linkedSnapshot.IsElevated)
                     {
                         return Failed(CompatibilityLaunchDecision.NoLinkedAdministratorToken);
                     }
@@ -142,7 +140,7 @@ public sealed class CompatibilityAgentLauncher
                     IntPtr.Zero,
                     IntPtr.Zero,
                     inheritHandles: false,
-                    0x00000400u,
+                    CompatibilityNativeConstants.CreateUnicodeEnvironment,
                     environment,
                     CompatibilityPathPolicy.ProtectedRoot,
                     ref startup,

@@ -15,9 +15,9 @@ public static class CompatibilityForegroundPolicy
             !foreground.UserSid.Equals(agent.UserSid, StringComparison.Ordinal))
             return ForegroundDisposition.Unsupported;
 
-        if (foreground.IntegrityRid < 12288)
+        if (foreground.IntegrityRid < CompatibilityIntegrity.High)
             return ForegroundDisposition.Ordinary;
-        if (foreground.IntegrityRid >= 16384 ||
+        if (foreground.IntegrityRid >= CompatibilityIntegrity.System ||
             !foreground.IsElevated)
             return ForegroundDisposition.Unsupported;
         return ForegroundDisposition.ElevatedEligible;
@@ -25,8 +25,8 @@ public static class CompatibilityForegroundPolicy
 
     private static bool IsEligibleAgent(CompatibilityTokenSnapshot agent) =>
         agent.SessionId > 0 &&
-        agent.IntegrityRid >= 12288 &&
-        agent.IntegrityRid < 16384 &&
+        agent.IntegrityRid >= CompatibilityIntegrity.High &&
+        agent.IntegrityRid < CompatibilityIntegrity.System &&
         agent.IsElevated &&
         agent.IsInteractive &&
         !agent.IsSystem &&

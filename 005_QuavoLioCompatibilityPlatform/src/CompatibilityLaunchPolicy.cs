@@ -11,7 +11,7 @@ public static class CompatibilityLaunchPolicy
         bool defaultDesktopAvailable)
     {
         if (service.SessionId != 0 ||
-            service.IntegrityRid < 16384 ||
+            service.IntegrityRid < CompatibilityIntegrity.System ||
             !service.IsElevated ||
             !service.IsSystem)
             return CompatibilityLaunchDecision.InvalidServiceIdentity;

@@ -18,9 +18,8 @@ public sealed class MachineUpdatePackageVerifier : IMachineUpdatePackageVerifier
     public const string ManifestName = "machine-update.json";
     public const string SignatureName = "machine-update.p7s";
 
-    private const int MaximumMetadataBytes = 262144;
     private const long MaximumPayloadBytes = 536870912L;
-    private const int SupportedRuntimeRevision = 4;
+    private const int SupportedRuntimeRevision = RuntimeProtocol.Version;
 
     private readonly HashSet<string> requiredPayloadFiles;
     private readonly IMachineUpdateTrustVerifier trust;
@@ -63,11 +62,11 @@ public sealed class MachineUpdatePackageVerifier : IMachineUpdatePackageVerifier
             var entries = ReadExactEntries(archive);
             var manifestBytes = await ReadBoundedAsync(
                 entries[ManifestName],
-                MaximumMetadataBytes,
+                MachineUpdateProtocol.MaximumManifestBytes,
                 cancellationToken).ConfigureAwait(false);
             var signatureBytes = await ReadBoundedAsync(
                 entries[SignatureName],
-                MaximumMetadataBytes,
+                MachineUpdateProtocol.MaximumSignatureBytes,
                 cancellationToken).ConfigureAwait(false);
             if (!trust.VerifyManifest(manifestBytes, signatureBytes, begin.Channel))
             {
