@@ -33,7 +33,7 @@ internal sealed class AgentCapturePublisher
         ArgumentNullException.ThrowIfNull(capture.PngBytes);
         try
         {
-            if (generation == Guid.Empty || capture.PngBytes.Length > 20971520
+            if (generation == Guid.Empty || capture.PngBytes.Length > RuntimeProtocol.MaximumCaptureBytes
                 || capture.PngBytes.Length == 0)
             {
                 return false;

@@ -28,7 +28,7 @@ internal sealed class AgentCaptureSource : IAgentCaptureSource
             Protocol.RuntimeCaptureProvider? provider = MapProvider(result.Provider);
             ushort? rotation = MapRotation(result.Rotation);
             byte[] png = ReadBytes(result.PngBytes);
-            if (provider is null || rotation is null || png.Length == 0 || png.Length > 20 * 1024 * 1024)
+            if (provider is null || rotation is null || png.Length == 0 || png.Length > Protocol.RuntimeProtocol.MaximumCaptureBytes)
             {
                 System.Security.Cryptography.CryptographicOperations.ZeroMemory(png);
                 return new(null, rotation is null || provider is null

@@ -20,7 +20,7 @@ internal static class AgentRuntime
 
     internal static bool IsTrusted(CompatibilityAgentCommand command, CompatibilityTokenSnapshot current) =>
         current.SessionId == command.SessionId
-        && current.IntegrityRid >= 0x3000
+        && current.IntegrityRid >= CompatibilityIntegrity.High
         && current.IsElevated
         && WindowsTokenInspector.IsDefaultDesktop()
         && CompatibilityPathPolicy.IsProtectedHost(Environment.ProcessPath ?? string.Empty);

@@ -184,7 +184,7 @@ internal sealed class AgentRuntimeSession : IDisposable
             PipeDirection.Out);
         pipe.Connect(2000);
         var payload = CompatibilityPayloadCodec.EncodeRuntimeReadiness(new RuntimeReadiness(
-            4,
+            RuntimeProtocol.Version,
             RuntimeCapabilities.Bridge,
             RuntimeReadinessFlags.TriggerEndpoint | RuntimeReadinessFlags.RuntimeEndpoint
             | RuntimeReadinessFlags.CapturePreflight));

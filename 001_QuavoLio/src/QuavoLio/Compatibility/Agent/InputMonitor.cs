@@ -137,10 +137,9 @@ internal sealed class AgentInputMonitor : IAgentTriggerEndpoint, IDisposable
 
             accepting = false;
             backend?.SetRegionSelectionEnabled(false);
-            var resolvedRegionShortcut = nextRegionShortcut;
-            if (backend is null || shortcut != nextShortcut || regionShortcut != resolvedRegionShortcut)
+            if (backend is null || shortcut != nextShortcut || regionShortcut != nextRegionShortcut)
             {
-                var next = createBackend(nextShortcut, resolvedRegionShortcut);
+                var next = createBackend(nextShortcut, nextRegionShortcut);
                 next.Triggered += OnTriggered;
                 next.RegionTriggered += OnRegionTriggered;
                 next.RegionSelectionRequested += OnRegionSelectionRequested;
@@ -166,7 +165,7 @@ internal sealed class AgentInputMonitor : IAgentTriggerEndpoint, IDisposable
                 DisposeBackend();
                 backend = next;
                 shortcut = nextShortcut;
-                regionShortcut = resolvedRegionShortcut;
+                regionShortcut = nextRegionShortcut;
             }
             else if (!backend.IsRunning)
             {
