@@ -115,8 +115,7 @@ internal static class SharedRuntimeInstaller
             var expected = manifest.Files.First(
                 file => file.Path.Equals(
                     relativePath, StringComparison.Ordinal));
-            var existing = IsVerifiedFile(destinationPath, expected);
-            if (existing)
+            if (IsVerifiedFile(destinationPath, expected))
             {
                 continue;
             }
