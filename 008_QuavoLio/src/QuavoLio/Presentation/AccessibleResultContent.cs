@@ -33,7 +33,6 @@ public sealed record AccessibleResultContent(
             SentenceTranslation
         }
         .Where(value => !string.IsNullOrWhiteSpace(value))
-        .Cast<string>()
         .ToArray();
 
     /// <summary>
@@ -51,6 +50,5 @@ public sealed record AccessibleResultContent(
             SentenceTranslation
         }
         .Where(value => !string.IsNullOrWhiteSpace(value))
-        .Cast<string>()
         .ToArray();
 }
