@@ -6,7 +6,7 @@ public static class LanguageDisplayName
     {
         (string? English, string? Simplified) display = codeOrName?.ToLowerInvariant() switch
         {
-            "en" or "english" => (English: "English", Simplified: "英语"),
+            "en" or "english" => ("English", "英语"),
             "zh" or "zh-hans" or "chinese" or "simplified chinese" => ("Chinese", "中文"),
             "ja" or "japanese" => ("Japanese", "日语"),
             "ko" or "korean" => ("Korean", "韩语"),
@@ -14,7 +14,7 @@ public static class LanguageDisplayName
             "pt" or "portuguese" => ("Portuguese", "葡萄牙语"),
             "fr" or "french" => ("French", "法语"),
             "de" or "german" => ("German", "德语"),
-            _ => (English: null, Simplified: null)
+            _ => (null, null)
         };
 
         return (AppLanguageRuntime.Language == AppLanguage.SimplifiedChinese ? display.Simplified : display.English)
