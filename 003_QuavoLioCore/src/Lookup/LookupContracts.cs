@@ -147,8 +147,8 @@ public static class LookupFailureParser
     public static LookupException ParseHttpFailure(HttpStatusCode status, string body, string fallbackCode, string fallbackMessage)
     {
         TryParseFailure(body, fallbackCode, fallbackMessage, out var failure);
-        var rateLimited = status == HttpStatusCode.TooManyRequests && failure.Code == "translation_quota_exhausted";
-        var kind = rateLimited
+        var quotaExhausted = status == HttpStatusCode.TooManyRequests && failure.Code == "translation_quota_exhausted";
+        var kind = quotaExhausted
             ? LookupFailureKind.TranslationQuotaExhausted
             : status switch
             {
@@ -161,7 +161,7 @@ public static class LookupFailureParser
         {
             Kind = kind,
             Retryable = kind is LookupFailureKind.RateLimited or LookupFailureKind.Server,
-            Quota = rateLimited ? failure.Quota : null
+            Quota = quotaExhausted ? failure.Quota : null
         };
         return new LookupException(kind, normalized.Message, status, failure: normalized);
     }
