@@ -1398,11 +1398,10 @@ public sealed partial class LookupCoordinator : IAsyncDisposable
         bool firstSseObserved = false,
         long firstSseMicroseconds = 0)
     {
-        var analyticsStatus = status;
         // Error codes are sent only with "error" status.
         var analyticsErrorCode = status == "error" ? errorCode : null;
         RecordLookupResult(new AnalyticsLookupResult(
-            analyticsStatus,
+            status,
             analyticsErrorCode,
             firstSseObserved ? ToMilliseconds(firstSseMicroseconds) : null,
             firstTokenObserved ? ToMilliseconds(firstTokenMicroseconds) : null,

@@ -50,7 +50,7 @@ public static class LookupPresentationMapper
                             state.Failure.Quota.ResetAt),
                     MapFailureCode(state.Failure.Kind, state.Failure.Code)),
             MapPronunciation(state.Pronunciation, entry, state.NextPronunciationSpeed),
-            new PresentationCaptureGeometry(state.Context?.PointerX ?? 0, state.Context?.PointerY ?? 0, (uint)(state.Context?.Dpi is > 0 ? state.Context.Dpi : 96)));
+            new PresentationCaptureGeometry(state.Context?.PointerX ?? 0, state.Context?.PointerY ?? 0, state.Context?.Dpi is > 0 ? state.Context.Dpi : 96));
     }
     private static LookupPresentationStatus MapStatus(LookupStatus status) => status switch
     {
@@ -153,7 +153,7 @@ public static class LookupPresentationMapper
             fields.Headword, fields.Phonetic, fields.PartOfSpeech, fields.Meaning,
             fields.SourceSentence, fields.SentenceTranslation, fields.DetectedLanguageName
         }.Where(value => value is not null).Sum(value => System.Text.Encoding.UTF8.GetByteCount(value!));
-        if (total > 262144)
+        if (total > PresentationLimits.MaximumStateUtf8Bytes)
         {
             throw new ArgumentOutOfRangeException(nameof(fields));
         }

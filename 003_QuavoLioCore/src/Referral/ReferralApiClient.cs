@@ -159,13 +159,12 @@ public sealed class ReferralApiClient : IReferralService
 
     private static async Task ThrowFailureAsync(HttpResponseMessage response, CancellationToken cancellationToken)
     {
-        HttpContent content = response.Content;
         var message = "Referral code request failed.";
         string? code = null;
         var retryAfterSeconds = 60;
         try
         {
-            var body = await ReadBoundedAsync(content, cancellationToken);
+            var body = await ReadBoundedAsync(response.Content, cancellationToken);
             using var document = JsonDocument.Parse(body);
             if (document.RootElement.ValueKind == JsonValueKind.Object)
             {
@@ -196,8 +195,8 @@ public sealed class ReferralApiClient : IReferralService
         {
             "referral_rate_limited" => ReferralFailureKind.RateLimited,
             "referral_service_unavailable" => ReferralFailureKind.Unavailable,
-            _ when (int)response.StatusCode == (int)HttpStatusCode.TooManyRequests => ReferralFailureKind.RateLimited,
-            _ when (int)response.StatusCode >= (int)HttpStatusCode.InternalServerError => ReferralFailureKind.Unavailable,
+            _ when response.StatusCode == HttpStatusCode.TooManyRequests => ReferralFailureKind.RateLimited,
+            _ when response.StatusCode >= HttpStatusCode.InternalServerError => ReferralFailureKind.Unavailable,
             _ => ReferralFailureKind.Http
         };
         throw new ReferralApiException(kind, message, response.StatusCode, retryAfterSeconds);

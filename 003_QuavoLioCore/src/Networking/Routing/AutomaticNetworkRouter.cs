@@ -347,8 +347,7 @@ public sealed class AutomaticNetworkRouter : IAsyncDisposable
                         requestCount++;
                         try
                         {
-                            var sampleTask = created.SendAsync(request, token);
-                            var sample = await sampleTask.ConfigureAwait(false);
+                            var sample = await created.SendAsync(request, token).ConfigureAwait(false);
                             lock (gate)
                             {
                                 sample = sample with
