@@ -435,8 +435,7 @@ public partial class App : Application, IXamlMetadataProvider
 
     private AnalyticsLaunchAtLoginStatus CurrentStartupAnalyticsStatus()
     {
-        WindowsStartupStatusReader statusReader = new();
-        return statusReader.ReadStatus();
+        return new WindowsStartupStatusReader().ReadStatus();
     }
 
     private void OnMainWindowActivated(object sender, WindowActivatedEventArgs args)

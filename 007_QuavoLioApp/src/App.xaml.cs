@@ -951,8 +951,7 @@ public partial class App : Application
         // session.
         if (startupBootstrap?.WasSessionRecovered != true && !background)
             _ = authView.BeginStartupExpiredTokenRefreshAsync();
-        var normalDiagnostic = CreateStartupDiagnostic();
-        normalDiagnosticSink.Write(normalDiagnostic);
+        normalDiagnosticSink.Write(CreateStartupDiagnostic());
         // A background start stays hidden and is reached through the tray.
         if (!background) mainWindow.Show();
         // This comes after the shell exists, for the same reason as in safe mode: an installer
