@@ -165,11 +165,10 @@ public sealed class NewUserJourneyTracker
     private static int? Seconds(DateTimeOffset? since, DateTimeOffset until)
     {
         if (since is null) return null;
-        var value = Math.Clamp(
+        return (int)Math.Clamp(
             Math.Floor((until - since.Value).TotalSeconds),
             0,
             int.MaxValue);
-        return (int)value;
     }
 
     private static string Permission(AnalyticsPermissionKind kind) => kind switch

@@ -80,8 +80,7 @@ public static class ShortcutPolicy
 
     static ValidationError ValidateCombination(ShortcutBinding binding, int? primaryVirtualKey)
     {
-        var mask = binding.Modifiers;
-        if (mask is <= 0 or > (Control | Alt | Shift | Windows))
+        if (binding.Modifiers is <= 0 or > (Control | Alt | Shift | Windows))
         {
             return ValidationError.MissingModifier;
         }
