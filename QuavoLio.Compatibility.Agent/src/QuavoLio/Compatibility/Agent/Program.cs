@@ -8,7 +8,7 @@ internal static class Program
 	/// <summary>Runs the single-session compatibility endpoint until its named channel terminates.</summary>
 	/// <param name="args">Exact required `--session` and `--nonce` arguments.</param>
 	/// <returns>Zero after clean endpoint termination; otherwise a generic nonzero failure status.</returns>
-		[STAThread]
+	[STAThread]
 	internal static int Main(string[] args)
 	{
 		if (!CompatibilityAgentCommand.TryParse(args, out var command))
