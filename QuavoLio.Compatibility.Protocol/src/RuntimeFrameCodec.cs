@@ -9,9 +9,6 @@ public sealed record RuntimeCaptureComplete(int TotalLength, byte[] Sha256);
 
 public static class RuntimeFrameCodec
 {
-    private const ushort ProtocolVersion = RuntimeProtocol.Version;
-    private const int MaximumFramePayloadLength = RuntimeProtocol.MaximumPayloadSize;
-
     private static ReadOnlySpan<byte> Magic => "HTRP"u8;
 
     public static byte[] Encode(RuntimeFrame frame)
@@ -26,7 +23,7 @@ public static class RuntimeFrameCodec
             frame.Payload.Length);
         var bytes = new byte[RuntimeProtocol.HeaderSize + frame.Payload.Length];
         Magic.CopyTo(bytes);
-        BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(4, 2), ProtocolVersion);
+        BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(4, 2), RuntimeProtocol.Version);
         BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(6, 2), (ushort)frame.Operation);
         BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(8, 4), (uint)frame.Payload.Length);
         BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(12, 4), frame.Sequence);
@@ -71,13 +68,13 @@ public static class RuntimeFrameCodec
         {
             throw new CompatibilityProtocolException("The runtime frame magic is invalid.");
         }
-        if (BinaryPrimitives.ReadUInt16LittleEndian(header[4..6]) != ProtocolVersion)
+        if (BinaryPrimitives.ReadUInt16LittleEndian(header[4..6]) != RuntimeProtocol.Version)
         {
             throw new CompatibilityProtocolException("The runtime protocol version is unsupported.");
         }
         var operation = (RuntimeOperation)BinaryPrimitives.ReadUInt16LittleEndian(header[6..8]);
         var payloadLength = BinaryPrimitives.ReadUInt32LittleEndian(header[8..12]);
-        if (payloadLength > MaximumFramePayloadLength)
+        if (payloadLength > RuntimeProtocol.MaximumPayloadSize)
         {
             throw new CompatibilityProtocolException("The runtime frame is too large.");
         }
@@ -121,7 +118,7 @@ public static class RuntimeFrameCodec
         {
             throw new CompatibilityProtocolException("The runtime frame flags are unsupported.");
         }
-        if (payloadLength is < 0 or > MaximumFramePayloadLength)
+        if (payloadLength is < 0 or > RuntimeProtocol.MaximumPayloadSize)
         {
             throw new CompatibilityProtocolException("The runtime payload length is invalid.");
         }
